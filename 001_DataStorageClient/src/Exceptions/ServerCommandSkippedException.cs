@@ -1,0 +1,45 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace DataStorageClient.Exceptions
+{
+   /// <summary>
+   /// The exception is used to catch the ServerCommandSkipped exception.
+   /// This exception represented that the message has timed out, the client should try to resend the message it is sent.
+   /// </summary>
+   public class ServerCommandSkippedException : Exception
+   {
+      /// <summary>
+      /// Constructor of ServerCommandSkippedException
+      /// </summary>
+      public ServerCommandSkippedException()
+      {
+      }
+
+      /// <summary>
+      /// Constructor of ServerCommandSkippedException
+      /// </summary>
+      /// <param name="message">The message of the exception</param>
+      public ServerCommandSkippedException(string message) : base(message)
+      {
+      }
+
+      /// <summary>
+      /// Constructor of ServerCommandSkippedException
+      /// </summary>
+      /// <param name="message">The message of the exception</param>
+      /// <param name="innerException">The inner exception</param>
+      public ServerCommandSkippedException(string message, Exception innerException) : base(message, innerException)
+      {
+      }
+
+      /// <summary>
+      /// Constructor of ServerCommandSkippedException
+      /// </summary>
+      /// <param name="info">SerializationInfo</param>
+      /// <param name="context">StreamingContext</param>
+      protected ServerCommandSkippedException(SerializationInfo info, StreamingContext context) : base(info, context)
+      {
+      }
+   }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace DataStorageClient.Exceptions
+{
+   /// <summary>
+   /// The exception is used to catch the ServerModelException exception if the central model is corrupted.
+   /// </summary>
+   public class ServerModelCorruptedException : ServerModelException
+   {
+      /// <summary>
+      /// Create a new exception object.
+      /// </summary>
+      /// <param name="errMsg">The text of the exception message.</param>
+      /// <param name="innerException">The inner exception</param>
+      public ServerModelCorruptedException(string errMsg, Exception innerException)
+         : base(errMsg, innerException)
+      {
+      }
+
+
+      /// <summary>
+      /// This constructor is used for UT only.
+      /// </summary>
+      public ServerModelCorruptedException()
+      { }
+
+      /// <summary>
+      /// Constructor which only take message, To speed up, it do not initialize the innerexception.
+      /// </summary>
+      public ServerModelCorruptedException(String message)
+         : base(message)
+      {
+
+      }
+
+      /// <summary>
+      /// This constructor is used when serializing and deserializing of object happen
+      /// </summary>
+      /// <param name="info">SerializationInfo</param>
+      /// <param name="context">StreamingContext</param>
+      protected ServerModelCorruptedException(SerializationInfo info, StreamingContext context)
+         : base(info, context)
+      {
+      }
+   }
+}

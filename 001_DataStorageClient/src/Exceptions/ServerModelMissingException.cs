@@ -1,0 +1,46 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace DataStorageClient.Exceptions
+{
+   /// <summary>
+   /// The exception is used to catch the ServerModelException exception if the central model is missing.
+   /// </summary>
+   public class ServerModelMissingException : ServerModelException
+   {
+      /// <summary>
+      /// Create a new exception object.
+      /// </summary>
+      /// <param name="errMsg">The text of the exception message.</param>
+      /// <param name="innerException">The inner exception</param>
+      public ServerModelMissingException(string errMsg, Exception innerException)
+         : base(errMsg, innerException)
+      {
+      }
+
+      /// <summary>
+      /// This constructor is used for UT only.
+      /// </summary>
+      public ServerModelMissingException()
+      { }
+
+      /// <summary>
+      /// Constructor which only take message, To speed up, it do not initialize the innerexception.
+      /// </summary>
+      public ServerModelMissingException(String message)
+         : base(message)
+      {
+
+      }
+
+      /// <summary>
+      /// This constructor is used when serializing and deserializing of object happen
+      /// </summary>
+      /// <param name="info">SerializationInfo</param>
+      /// <param name="context">StreamingContext</param>
+      protected ServerModelMissingException(SerializationInfo info, StreamingContext context)
+         : base(info, context)
+      {
+      }
+   }
+}
