@@ -44,6 +44,28 @@ namespace DataStorageClient
          return OptionsService.CompressAllPermissionsOverNetwork();
       }
 
+      /// <summary>
+      /// Returns the model path: the part of the path up to the first segment ending in
+      /// gstrCentralFolderRvtExt, or the path unchanged when there is none.
+      /// </summary>
+      public static string getModelPathFromBackupStreamPath(string backupStreamPath)
+      {
+         if (String.IsNullOrEmpty(backupStreamPath))
+            return backupStreamPath;
+
+         int end = -1;
+         do
+         {
+            int start = end + 1;
+            end = backupStreamPath.IndexOfAny(new char[] { '\\', '/' }, start);
+            string segment = (end < 0) ? backupStreamPath.Substring(start) : backupStreamPath.Substring(start, end - start);
+            if (segment.EndsWith(gstrCentralFolderRvtExt, StringComparison.InvariantCultureIgnoreCase))
+               return (end < 0) ? backupStreamPath : backupStreamPath.Substring(0, end);
+         } while (end >= 0);
+
+         return backupStreamPath;
+      }
+
       public static void LogMessage(string strMessage)
       {
          // The lazy initialization is not synchronized, but racing threads would both write the

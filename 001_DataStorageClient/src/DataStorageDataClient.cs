@@ -730,10 +730,7 @@ namespace DataStorageClient
             {
                 try
                 {
-                    // This calls the static Retry property, not newRetry, so the host failover and
-                    // lock contention retries set up above do not wrap this call. Changing it to
-                    // newRetry changes which retry rules apply.
-                    retModelIdentity = Retry.FuncWith5Params<ModelIdentity, ServiceModelSessionToken, VersionNumber, String, EpisodeGuid, EpisodeGuid> (DataStorageDataClientImplementation.CommitSave, sessionToken, version, comment,
+                    retModelIdentity = newRetry.FuncWith5Params<ModelIdentity, ServiceModelSessionToken, VersionNumber, String, EpisodeGuid, EpisodeGuid> (DataStorageDataClientImplementation.CommitSave, sessionToken, version, comment,
                         latestEpisodeGUID, creationDate);
                 }
                 catch (Exception e)

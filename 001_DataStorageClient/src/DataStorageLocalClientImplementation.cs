@@ -15,7 +15,6 @@ using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
 using Autodesk.Revit.RS.Common.ClientServer.Proxy;
 using DataStorageClient.Exceptions;
 
-using JournalLabel = DataStorageClient.JournalLabelFormatter;
 using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.CompoundServiceContracts;
 using DataStorageClient.Properties;
 
@@ -356,6 +355,16 @@ namespace DataStorageClient
             }
 
             return sCurrentRevitServerAccelerator;
+        }
+
+        /// <summary>
+        /// The node the local service runs on: the configured accelerator, or this machine when
+        /// none is configured.
+        /// </summary>
+        public static string currentLocalServer()
+        {
+            string accelerator = CurrentRevitServerAccelerator();
+            return string.IsNullOrEmpty(accelerator) ? Environment.MachineName : accelerator;
         }
 
         /// <summary>

@@ -280,6 +280,128 @@ namespace DataStorageClient
          return (ServerStatisticsResponseMessage)WorkerMethodForRetrying(delegateObj, parameters)[0];
       }
 
+      public delegate bool delBoolSi<S>(S s);
+      public bool RetBoolOneParamI<S>(delBoolSi<S> del, S s)
+      {
+         List<object> returnData = new List<object>();
+         delBoolSi<S> delegateObj = del;
+         object[] parameters = new object[1] { s };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return Convert.ToBoolean(returnData[0]);
+      }
+
+      public delegate bool delBoolSTii<S, T>(S s, T t);
+      public bool RetBoolTwoDiffParamII<S, T>(delBoolSTii<S, T> del, S s, T t)
+      {
+         List<object> returnData = new List<object>();
+         delBoolSTii<S, T> delegateObj = del;
+         object[] parameters = new object[2] { s, t };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return Convert.ToBoolean(returnData[0]);
+      }
+
+      public delegate bool delBoolSTTiii<S, T>(S s, T t1, T t2);
+      public bool RetBoolTwoDiffParamIII<S, T>(delBoolSTTiii<S, T> del, S s, T t1, T t2)
+      {
+         List<object> returnData = new List<object>();
+         delBoolSTTiii<S, T> delegateObj = del;
+         object[] parameters = new object[3] { s, t1, t2 };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return Convert.ToBoolean(returnData[0]);
+      }
+
+      public delegate bool delBoolSTTTTiiiii<S, T>(S s, T t1, T t2, T t3, T t4);
+      public bool RetBoolTwoDiffParamIIIII<S, T>(delBoolSTTTTiiiii<S, T> del, S s, T t1, T t2, T t3, T t4)
+      {
+         List<object> returnData = new List<object>();
+         delBoolSTTTTiiiii<S, T> delegateObj = del;
+         object[] parameters = new object[5] { s, t1, t2, t3, t4 };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return Convert.ToBoolean(returnData[0]);
+      }
+
+      public delegate int delIntSTii<S, T>(S s, T t);
+      public int RetIntTwoDiffParamII<S, T>(delIntSTii<S, T> del, S s, T t)
+      {
+         List<object> returnData = new List<object>();
+         delIntSTii<S, T> delegateObj = del;
+         object[] parameters = new object[2] { s, t };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return Convert.ToInt32(returnData[0]);
+      }
+
+      public delegate string delStringSTUiii<S, T, U>(S s, T t, U u);
+      public string RetStringThreeDiffParamIII<S, T, U>(delStringSTUiii<S, T, U> del, S s, T t, U u)
+      {
+         List<object> returnData = new List<object>();
+         delStringSTUiii<S, T, U> delegateObj = del;
+         object[] parameters = new object[3] { s, t, u };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return (string)returnData[0];
+      }
+
+      public delegate ModelIdentity delModelIdentitySTUTiiii<S, T, U>(S s, T t1, U u, T t2);
+      public ModelIdentity RetModelIdentityThreeDiffParamIIII<S, T, U>(delModelIdentitySTUTiiii<S, T, U> del, S s, T t1, U u, T t2)
+      {
+         List<object> returnData = new List<object>();
+         delModelIdentitySTUTiiii<S, T, U> delegateObj = del;
+         object[] parameters = new object[4] { s, t1, u, t2 };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return (ModelIdentity)returnData[0];
+      }
+
+      public delegate LockStatus delLockStatusST<S, T>(S s, T t);
+      public LockStatus RetLockStatusTwoDiffParamII<S, T>(delLockStatusST<S, T> del, S s, T t)
+      {
+         List<object> returnData = new List<object>();
+         delLockStatusST<S, T> delegateObj = del;
+         object[] parameters = new object[2] { s, t };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return (LockStatus)returnData[0];
+      }
+
+      public delegate LockStatus delLockStatusSTV<S, T, V>(S s, T t, V v);
+      public LockStatus RetLockStatusThreeDiffParamIII<S, T, V>(delLockStatusSTV<S, T, V> del, S s, T t, V v)
+      {
+         List<object> returnData = new List<object>();
+         delLockStatusSTV<S, T, V> delegateObj = del;
+         object[] parameters = new object[3] { s, t, v };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return (LockStatus)returnData[0];
+      }
+
+      public delegate ValidationStatus delValStatSTUioi<S, T, U>(S s, out T t, U u);
+      public ValidationStatus RetValidationStatusThreeDiffParamIOI<S, T, U>(delValStatSTUioi<S, T, U> del, S s, out T t, U u)
+      {
+         List<object> returnData = new List<object>();
+         t = default(T);
+         delValStatSTUioi<S, T, U> delegateObj = del;
+         object[] parameters = new object[3] { s, t, u };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         t = (T)returnData[2];
+         return (ValidationStatus)returnData[0];
+      }
+
+      public delegate DataFormatVersion delDataFormatVersionSTii<S, T>(S s, T t);
+      public DataFormatVersion RetDataFormatVersionTwoDiffParamII<S, T>(delDataFormatVersionSTii<S, T> del, S s, T t)
+      {
+         List<object> returnData = new List<object>();
+         delDataFormatVersionSTii<S, T> delegateObj = del;
+         object[] parameters = new object[2] { s, t };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return (DataFormatVersion)returnData[0];
+      }
+
+      public delegate IsModelLockedByAdminResponseMessage delIsModelLockedByAdminResponseMessageSTii<S, T>(S s, T t);
+      public IsModelLockedByAdminResponseMessage RetIsModelLockedByAdminResponseMessageTwoDiffParamII<S, T>(delIsModelLockedByAdminResponseMessageSTii<S, T> del, S s, T t)
+      {
+         List<object> returnData = new List<object>();
+         delIsModelLockedByAdminResponseMessageSTii<S, T> delegateObj = del;
+         object[] parameters = new object[2] { s, t };
+         returnData = WorkerMethodForRetrying(delegateObj, parameters);
+         return (IsModelLockedByAdminResponseMessage)returnData[0];
+      }
+
       /// <summary>
       /// Action overloads ignore the returned list. Only the retry and exception mapping apply.
       /// </summary>

@@ -4,6 +4,7 @@ namespace CommandServiceClient
    using Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks;
    using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
    using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
+   using DataStorageClient;
 
    /// <summary>
    /// Client side class to communicate with the Server CommandService server

@@ -21,6 +21,7 @@ using System.ServiceModel.Description;
 using System.Security.Cryptography;
 using Autodesk.Revit.RS.Common.ClientServer.Helper.Exceptions;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks;
+using DataStorageClient;
 
 namespace CommandServiceClient
 {

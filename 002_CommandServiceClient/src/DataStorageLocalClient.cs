@@ -1,6 +1,7 @@
 namespace CommandServiceClient
 {
    using System;
+   using DataStorageClient;
 
    /// <summary>
    /// Client side class to communicate with the Local CommandService server

@@ -10,6 +10,7 @@ using Autodesk.Revit.RS.Common.ClientServer.DataContract.Updates;
 using Autodesk.Revit.RS.Common.ClientServer.Helper.Utils;
 using Autodesk.Revit.RS.Common.ClientServer.Proxy.Local.Service;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks;
+using DataStorageClient;
 
 namespace CommandServiceClient
 {

@@ -2,11 +2,12 @@ namespace CommandServiceClient
 {
    using System;
    using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
+   using DataStorageClient;
 
    /// <summary>
    /// General Retry algorithm
    /// </summary>
-   public class GeneralRetryAlgo : IRetryAlgorithm
+   public class GeneralRetryAlgo : DataStorageClient.IRetryAlgorithm
    {
       /// <summary>
       /// retry count

@@ -7,6 +7,7 @@ using Autodesk.Revit.RS.Common.ClientServer.Proxy;
 using Autodesk.Revit.RS.Common.ClientServer.ServiceContract;
 using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Local;
 using Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model;
+using DataStorageClient;
 
 namespace CommandServiceClient
 {

@@ -13,14 +13,4 @@ namespace DataStorageClient.Exceptions
         public ModelIsNotUpToDateException(String errMsg, Exception innerException)
             : base(errMsg, innerException) { }
     }
-
-    /// <summary>
-    /// Thrown by retryMethod when server operations are not allowed, before any call is made.
-    /// </summary>
-    public class ServerCommandSkippedException : CommunicationException
-    {
-        public ServerCommandSkippedException(String errMsg, Exception innerException)
-            : base(errMsg, innerException) { }
-        public ServerCommandSkippedException() { }
-    }
 }

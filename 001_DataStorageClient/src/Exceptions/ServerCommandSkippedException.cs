@@ -1,13 +1,14 @@
 using System;
 using System.Runtime.Serialization;
+using System.ServiceModel;
 
 namespace DataStorageClient.Exceptions
 {
    /// <summary>
    /// The exception is used to catch the ServerCommandSkipped exception.
-   /// This exception represented that the message has timed out, the client should try to resend the message it is sent.
+   /// Thrown by retryMethod when server operations are not allowed, before any call is made.
    /// </summary>
-   public class ServerCommandSkippedException : Exception
+   public class ServerCommandSkippedException : CommunicationException
    {
       /// <summary>
       /// Constructor of ServerCommandSkippedException

@@ -1,0 +1,67 @@
+// The stand-in server's hosting: one service host per node, with every endpoint the clients address.
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using Autodesk.Revit.RS.Common.ClientServer.Proxy;
+using DataStorageUtility;
+
+namespace StandInServer
+{
+    public class Server : IDisposable
+    {
+        public Store Store { get; private set; }
+        public List<string> Nodes { get; private set; }
+        private readonly List<ServiceHost> mHosts = new List<ServiceHost>();
+
+        public Server(string root, IList<string> hostNodes, IList<string> acceleratorNodes)
+        {
+            Store = new Store(root);
+            Nodes = new List<string>();
+            string central = hostNodes.Count > 0 ? hostNodes[0] : null;
+            foreach (string node in hostNodes)
+                Open(new NodeService(Store, node, true, false, central));
+            foreach (string node in acceleratorNodes)
+                Open(new NodeService(Store, node, false, true, central));
+        }
+
+        private void Open(NodeService service)
+        {
+            var host = new ServiceHost(service, new Uri("net.tcp://" + service.Node));
+            var binding = DataStorageUtils.GetTcpNonStreamingBinding();
+            binding.ReceiveTimeout = TimeSpan.FromHours(1);
+            Add(host, typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model.IModelService), binding, ProxyProvider.PathOf(typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model.IModelService)));
+            Add(host, typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Local.ILocalService), binding, ProxyProvider.PathOf(typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Local.ILocalService)));
+            // The direct channels: the local service (which also takes calls sent through it with a
+            // via address), the data, files and permissions services.
+            foreach (string local in new[] { "/LocalService/LocalService.svc/LocalStreaming", "/LocalService/LocalService.svc/LocalBuffering" })
+            {
+                Add(host, typeof(DataStorage.Local.ServiceContracts.ILocalService), binding, local);
+                Add(host, typeof(DataStorage.Data.ServiceContracts.IDataService), binding, local);
+                Add(host, typeof(DataStorage.Permissions.ServiceContracts.IPermissionsCentralService), binding, local);
+            }
+            foreach (string data in new[] { "/DataService/DataService.svc/netTcp", "/DataService/Files.svc/netTcp", "/DataService/Files.svc/download", "/DataService/Files.svc/upload" })
+                Add(host, typeof(DataStorage.Data.ServiceContracts.IDataService), binding, data);
+            foreach (string permissions in new[] { "/PermissionsCentralService/PermissionsCentralService.svc/netTcp", "/PermissionsCentralService/PermissionsCentralService.svc/netTcpStreaming" })
+                Add(host, typeof(DataStorage.Permissions.ServiceContracts.IPermissionsCentralService), binding, permissions);
+            host.Open();
+            mHosts.Add(host);
+            Nodes.Add(service.Node);
+        }
+
+        private static void Add(ServiceHost host, Type contract, System.ServiceModel.Channels.Binding binding, string path)
+        {
+            ServiceEndpoint endpoint = host.AddServiceEndpoint(contract, binding, path);
+            Faults.Declare(endpoint.Contract);
+        }
+
+        public void Dispose()
+        {
+            foreach (var host in mHosts)
+            {
+                try { host.Close(TimeSpan.FromSeconds(2)); } catch (Exception) { host.Abort(); }
+            }
+            mHosts.Clear();
+        }
+    }
+}

@@ -1,0 +1,106 @@
+// The stand-in server's model store: folders and models under a root folder. A model is a folder
+// (named by its path, e.g. "Projects/Tower.rvt") holding model.ini (identity, formats, version and
+// state as Key=Value lines) and its data files under data/.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
+
+namespace StandInServer
+{
+    public class Store
+    {
+        public const string RecordFileName = "model.ini";
+        public const string DataFolderName = "data";
+
+        public string Root { get; private set; }
+        public int MaxModelPathLength { get; set; }
+        /// <summary>Guards every read-modify-write of the store.</summary>
+        public readonly object Sync = new object();
+        private long mCallsServed;
+
+        public Store(string root)
+        {
+            Root = Path.GetFullPath(root);
+            Directory.CreateDirectory(Root);
+            MaxModelPathLength = 200;
+        }
+
+        public long CallsServed { get { return Interlocked.Read(ref mCallsServed); } }
+        public void CountCall() { Interlocked.Increment(ref mCallsServed); }
+
+        /// <summary>The full path of a path relative to the root ('\' or '/' separators).</summary>
+        public string FullPath(string relativePath)
+        {
+            string relative = (relativePath ?? string.Empty).Replace('\\', '/').Trim('/');
+            return relative.Length == 0 ? Root : Path.Combine(Root, relative);
+        }
+
+        /// <summary>A model path is valid when relative, not empty, within the length limit, free of bad characters and "..".</summary>
+        public bool IsValidModelPath(string modelPath)
+        {
+            if (string.IsNullOrWhiteSpace(modelPath) || modelPath.Length > MaxModelPathLength)
+                return false;
+            string path = modelPath.Replace('\\', '/');
+            if (path.StartsWith("/") || path.Contains(":") || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0 || path.IndexOfAny(new[] { '*', '?', '"', '<', '>', '|' }) >= 0)
+                return false;
+            return path.Split('/').All(part => part.Length > 0 && part != ".." && part != ".");
+        }
+
+        public static bool IsModelFolder(string folder) { return File.Exists(Path.Combine(folder, RecordFileName)); }
+
+        /// <summary>The folder of the model with this identity, or null.</summary>
+        public string FindModel(ModelIdentity identity)
+        {
+            if (ReferenceEquals(identity, null) || identity.IdentityGUID == null)
+                return null;
+            string wanted = identity.IdentityGUID.GUID.ToString();
+            foreach (string record in Directory.GetFiles(Root, RecordFileName, SearchOption.AllDirectories))
+            {
+                string folder = Path.GetDirectoryName(record);
+                if (Read(folder)["Guid"] == wanted)
+                    return folder;
+            }
+            return null;
+        }
+
+        /// <summary>The folder of the model, or the typed missing-model fault naming its GUID.</summary>
+        public string ModelFolder(ModelIdentity identity)
+        {
+            string folder = FindModel(identity);
+            if (folder == null)
+                throw MissingModel(identity);
+            return folder;
+        }
+
+        public static FaultException<ModelMissingFault> MissingModel(ModelIdentity identity)
+        {
+            return new FaultException<ModelMissingFault>(new ModelMissingFault(), "Model is missing (" + identity + ")");
+        }
+
+        public Dictionary<string, string> Read(string modelFolder)
+        {
+            var record = new Dictionary<string, string>();
+            foreach (string line in File.ReadAllLines(Path.Combine(modelFolder, RecordFileName)))
+            {
+                int split = line.IndexOf('=');
+                if (split > 0)
+                    record[line.Substring(0, split)] = line.Substring(split + 1);
+            }
+            return record;
+        }
+
+        public void Write(string modelFolder, Dictionary<string, string> record)
+        {
+            File.WriteAllLines(Path.Combine(modelFolder, RecordFileName), record.Select(pair => pair.Key + "=" + pair.Value).ToArray());
+        }
+
+        public static ModelIdentity IdentityOf(Dictionary<string, string> record)
+        {
+            return new ModelIdentity(new GUIDValue(new Guid(record["Guid"])));
+        }
+    }
+}
