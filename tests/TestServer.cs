@@ -2,12 +2,17 @@ using System;
 using System.IO;
 using System.Threading;
 using StandInServer;
+using Xunit;
+
+// The libraries keep process-wide state (node cache, accelerator, retry objects): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
     /// <summary>
     /// A stand-in server hosted in the test process on free loopback ports, with its own storage root
-    /// and settings folder (node list file and profile), which the library's stand-ins read.
+    /// and settings folder (node list file RSN.ini naming the host, and profile.ini), which the library's
+    /// stand-ins read through DATASTORAGE_SETTINGS.
     /// </summary>
     public sealed class TestServer : IDisposable
     {
@@ -16,6 +21,7 @@ namespace Tests
         public string Host { get; private set; }
         public string Accelerator { get; private set; }
         public string Root { get; private set; }
+        public string Settings { get; private set; }
         public Server Server { get; private set; }
 
         public TestServer(bool withAccelerator = false, bool startAccelerator = true)
@@ -23,13 +29,26 @@ namespace Tests
             Host = "localhost:" + Interlocked.Increment(ref sNextPort);
             Accelerator = withAccelerator ? "localhost:" + Interlocked.Increment(ref sNextPort) : null;
             Root = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+            Settings = Root + "-settings";
+            Directory.CreateDirectory(Settings);
+            File.WriteAllText(Path.Combine(Settings, "RSN.ini"), Host + Environment.NewLine);
+            WriteProfile(string.Empty);
+            Environment.SetEnvironmentVariable("DATASTORAGE_SETTINGS", Settings);
             Server = new Server(Root, new[] { Host }, Accelerator != null && startAccelerator ? new[] { Accelerator } : new string[0]);
+        }
+
+        public void WriteProfile(string text)
+        {
+            File.WriteAllText(Path.Combine(Settings, "profile.ini"), text);
         }
 
         public void Dispose()
         {
             Server.Dispose();
-            try { Directory.Delete(Root, true); } catch (IOException) { }
+            DataStorageClient.NodeInfoManager.Instance.ConnectionState = DataStorageClient.ConnectionState.None;
+            CommandServiceClient.ServerInfo.ConnectionState = CommandServiceClient.ServerInfo.ConnectionStateEnum.None;
+            Autodesk.Revit.RS.Common.ClientServer.Proxy.ProxyProvider.Instance.ClearProxyCache();
+            try { Directory.Delete(Root, true); Directory.Delete(Settings, true); } catch (IOException) { }
         }
     }
 }

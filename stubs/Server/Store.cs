@@ -98,6 +98,26 @@ namespace StandInServer
             File.WriteAllLines(Path.Combine(modelFolder, RecordFileName), record.Select(pair => pair.Key + "=" + pair.Value).ToArray());
         }
 
+        /// <summary>Creates the model folder and its record (version 0, a new episode); null when the path is taken or invalid.</summary>
+        public ModelIdentity CreateModel(string modelPath, ProductReleaseVersion product, DataFormatVersion dataFormat, PermissionsFormatVersion permissionsFormat)
+        {
+            lock (Sync)
+            {
+                string folder = FullPath(modelPath);
+                if (!IsValidModelPath(modelPath) || Directory.Exists(folder) || File.Exists(folder))
+                    return null;
+                Directory.CreateDirectory(Path.Combine(folder, DataFolderName));
+                var record = new Dictionary<string, string>
+                {
+                    { "Guid", Guid.NewGuid().ToString() }, { "Product", product.ToString() }, { "DataFormat", dataFormat.ToString() },
+                    { "PermissionsFormat", permissionsFormat.ToString() }, { "Version", "0" }, { "Episode", Guid.NewGuid().ToString() },
+                    { "Comment", string.Empty }, { "AdminLocked", "False" }, { "ReadOnly", "False" },
+                };
+                Write(folder, record);
+                return IdentityOf(record);
+            }
+        }
+
         public static ModelIdentity IdentityOf(Dictionary<string, string> record)
         {
             return new ModelIdentity(new GUIDValue(new Guid(record["Guid"])));

@@ -1,4 +1,4 @@
-// Model service operations not yet served by the stand-in server.
+// The stand-in server's model service: models operations.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -37,23 +37,5 @@ namespace StandInServer
         public bool IsDataLocked(ServiceModelSessionToken sessionToken) { throw new NotImplementedException(); }
         public BeginSaveResponseMessage BeginSave(SaveRequestMessage request) { throw new NotImplementedException(); }
         public CommitSaveResponseMessage CommitSave(CommitSaveRequestMessage request) { throw new NotImplementedException(); }
-        public SynchronousFileUploadResponseMessage SynchronousUpload(SynchronousFileUploadRequestMessage request) { throw new NotImplementedException(); }
-        public FileDownloadMessageStream DownloadFile(FileDownloadRequestMessage request) { throw new NotImplementedException(); }
-        public FileDownloadMessageStream DownloadFile(FileDownloadMessage request) { throw new NotImplementedException(); }
-        public bool DeleteFile(ServiceModelSessionToken sessionToken, string fileToDelete) { throw new NotImplementedException(); }
-        public GetSizeResponseMessage GetSize(GetSizeRequestMessage request) { throw new NotImplementedException(); }
-        public ValidationStatus GetListOfModelDataFilesWithoutLocking(ServiceModelSessionToken sessionToken, out ArrayList modelDataFiles) { modelDataFiles = default(ArrayList); throw new NotImplementedException(); }
-        public List<KeyValuePair<ModelDataResourceInfo, ModelDataResourceMetadata>> BeginReadData(ServiceModelSessionToken sessionToken, ModelVersion localModelVersion, out ModelDataAccessToken dataAccessToken, out bool bPossibleConflictsExist, bool bIncludeMetadata) { dataAccessToken = default(ModelDataAccessToken); bPossibleConflictsExist = default(bool); throw new NotImplementedException(); }
-        public ReadDataResponseMessage ReadData(ReadDataRequestMessage request) { throw new NotImplementedException(); }
-        public void EndReadData(ServiceModelSessionToken sessionToken, ModelDataAccessToken dataAccessToken) { throw new NotImplementedException(); }
-        public ModelDataAccessToken BeginWriteData(ServiceModelSessionToken sessionToken, ModelVersion localModelVersion) { throw new NotImplementedException(); }
-        public void WriteData(WriteDataRequestMessage request) { throw new NotImplementedException(); }
-        public void AbortWriteData(AbortWriteDataRequestMessage request) { throw new NotImplementedException(); }
-        public CommitWriteDataResponseMessage CommitWriteData(CommitWriteDataRequestMessage request) { throw new NotImplementedException(); }
-        public ServerStatisticsResponseMessage GatherServerStatistics(ServerStatisticsRequestMessage request) { throw new NotImplementedException(); }
-        public RelinquishPermissionsResponseMessage RelinquishPermissions(RelinquishPermissionsRequestMessage request) { throw new NotImplementedException(); }
-        public CheckoutAndRelinquishWorksetsResponseMessage CheckoutAndRelinquishWorksets(CheckoutAndRelinquishWorksetsRequestMessage request) { throw new NotImplementedException(); }
-        public GrantDenyRetractEditingRequestsResponseMessage GrantDenyRetractEditingRequests(GrantDenyRetractEditingRequestsRequestMessage request) { throw new NotImplementedException(); }
-        public SynchronousFileUploadResponseMessage SynchronousUpload(SynchronousFileUploadMessage request) { throw new NotImplementedException(); }
     }
 }
