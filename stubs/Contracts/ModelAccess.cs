@@ -136,16 +136,26 @@ namespace Autodesk.Revit.RS.Common.ClientServer.DataContract.ModelAccess
         public EditingRequestsData() { ElementsToGrant = new List<ElementPermissionId>(); }
     }
 
-    /// <summary>Permissions updates as the server writes them: a count, then (id, owner) pairs.</summary>
+    /// <summary>
+    /// Permissions updates as the server writes them: a count, then (id, owner) pairs of elements; the
+    /// same for worksets; then the permissions identity and the transaction id the updates bring the
+    /// caller to (GUID strings). An owner "" is a free permission.
+    /// </summary>
     public class PermissionsUpdateData
     {
         public Dictionary<int, string> Owners { get; private set; }
-        public PermissionsUpdateData() { Owners = new Dictionary<int, string>(); }
+        public Dictionary<int, string> WorksetOwners { get; private set; }
+        public PermissionsTransactionId TransactionId { get; private set; }
+        public PermissionsUpdateData() { Owners = new Dictionary<int, string>(); WorksetOwners = new Dictionary<int, string>(); }
         public void deserialize(BinaryReader reader)
         {
-            int count = reader.ReadInt32();
-            for (int i = 0; i < count; i++)
-                Owners[reader.ReadInt32()] = reader.ReadString();
+            foreach (Dictionary<int, string> owners in new[] { Owners, WorksetOwners })
+            {
+                int count = reader.ReadInt32();
+                for (int i = 0; i < count; i++)
+                    owners[reader.ReadInt32()] = reader.ReadString();
+            }
+            TransactionId = new PermissionsTransactionId(new GUIDValue(new Guid(reader.ReadString())), new GUIDValue(new Guid(reader.ReadString())));
         }
     }
 
