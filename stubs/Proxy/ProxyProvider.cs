@@ -100,7 +100,18 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
                 mFactory = new ChannelFactory<T>(binding);
                 Faults.Declare(mFactory.Endpoint.Contract);
                 var address = new EndpointAddress(UriOf(node, typeof(T)));
-                mChannel = viaNode == null ? mFactory.CreateChannel(address) : mFactory.CreateChannel(address, UriOf(viaNode, typeof(T)));
+                // Mono's net.tcp connects here and lets a refused connection out as a bare SocketException; WCF
+                // reports a node nobody listens on as EndpointNotFoundException, the communication failure the
+                // clients expect.
+                try
+                {
+                    mChannel = viaNode == null ? mFactory.CreateChannel(address) : mFactory.CreateChannel(address, UriOf(viaNode, typeof(T)));
+                }
+                catch (System.Net.Sockets.SocketException e)
+                {
+                    mFactory.Abort();
+                    throw new EndpointNotFoundException("No endpoint listens at " + (viaNode ?? node) + ".", e);
+                }
             }
 
             public T Proxy { get { return mChannel; } }

@@ -1,12 +1,13 @@
 // The stand-in server's model store: folders and models under a root folder. A model is a folder
 // (named by its path, e.g. "Projects/Tower.rvt") holding model.ini (identity, formats, version and
-// state as Key=Value lines) and its data files under data/.
+// state as Key=Value lines), its data files under data/ and its data-lock record datalock.txt.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
 
 namespace StandInServer
@@ -15,6 +16,7 @@ namespace StandInServer
     {
         public const string RecordFileName = "model.ini";
         public const string DataFolderName = "data";
+        public const string DataLockFileName = "datalock.txt";
 
         public string Root { get; private set; }
         public int MaxModelPathLength { get; set; }
@@ -81,10 +83,21 @@ namespace StandInServer
             return new FaultException<ModelMissingFault>(new ModelMissingFault(), "Model is missing (" + identity + ")");
         }
 
+        /// <summary>The model's path relative to the root, with '/' separators.</summary>
+        public string RelativePath(string modelFolder)
+        {
+            return modelFolder.Substring(Root.Length).Replace('\\', '/').Trim('/');
+        }
+
         public Dictionary<string, string> Read(string modelFolder)
         {
+            return Parse(File.ReadAllLines(Path.Combine(modelFolder, RecordFileName)));
+        }
+
+        private static Dictionary<string, string> Parse(IEnumerable<string> lines)
+        {
             var record = new Dictionary<string, string>();
-            foreach (string line in File.ReadAllLines(Path.Combine(modelFolder, RecordFileName)))
+            foreach (string line in lines)
             {
                 int split = line.IndexOf('=');
                 if (split > 0)
@@ -96,6 +109,61 @@ namespace StandInServer
         public void Write(string modelFolder, Dictionary<string, string> record)
         {
             File.WriteAllLines(Path.Combine(modelFolder, RecordFileName), record.Select(pair => pair.Key + "=" + pair.Value).ToArray());
+        }
+
+        /// <summary>
+        /// Runs an operation on the model's data-lock record (Key=Value lines in datalock.txt) and stores
+        /// what it leaves there. The record file is held open exclusively meanwhile; when another holder
+        /// has it open, the typed lock-DB contention fault is raised.
+        /// </summary>
+        public T OnDataLock<T>(string modelFolder, Func<Dictionary<string, string>, T> operation)
+        {
+            FileStream file;
+            try
+            {
+                file = new FileStream(Path.Combine(modelFolder, DataLockFileName), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException e) when ((e.HResult & 0xFFFF) == 32) // sharing violation
+            {
+                throw new FaultException<DataLockContentionFault>(new DataLockContentionFault(), "The data lock record of the model is in use by another operation.");
+            }
+            using (file)
+            {
+                var reader = new StreamReader(file);
+                var record = Parse(reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+                T result = operation(record);
+                file.SetLength(0);
+                var writer = new StreamWriter(file);
+                foreach (var pair in record)
+                    writer.WriteLine(pair.Key + "=" + pair.Value);
+                writer.Flush();
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Stamps each data file that changed since it was last stamped (by write time or length) with
+        /// the version being committed: record key "Stream.name" = "version|write time ticks|length".
+        /// </summary>
+        public void StampStreams(string modelFolder, Dictionary<string, string> record, int version)
+        {
+            string data = Path.Combine(modelFolder, DataFolderName);
+            foreach (string file in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
+            {
+                string key = "Stream." + file.Substring(data.Length + 1).Replace('\\', '/');
+                string signature = File.GetLastWriteTimeUtc(file).Ticks + "|" + new FileInfo(file).Length;
+                string stamp;
+                if (!record.TryGetValue(key, out stamp) || stamp.Substring(stamp.IndexOf('|') + 1) != signature)
+                    record[key] = version + "|" + signature;
+            }
+        }
+
+        /// <summary>The version a data file was last stamped with at a commit; 0 when never.</summary>
+        public static int StreamVersion(Dictionary<string, string> record, string streamName)
+        {
+            string stamp;
+            string key = "Stream." + (streamName ?? string.Empty).Replace('\\', '/').Trim('/');
+            return record.TryGetValue(key, out stamp) ? int.Parse(stamp.Split('|')[0]) : 0;
         }
 
         /// <summary>Creates the model folder and its record (version 0, a new episode); null when the path is taken or invalid.</summary>
