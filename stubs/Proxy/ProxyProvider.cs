@@ -100,7 +100,18 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
                 mFactory = new ChannelFactory<T>(binding);
                 Faults.Declare(mFactory.Endpoint.Contract);
                 var address = new EndpointAddress(UriOf(node, typeof(T)));
-                mChannel = viaNode == null ? mFactory.CreateChannel(address) : mFactory.CreateChannel(address, UriOf(viaNode, typeof(T)));
+                Uri via = viaNode == null ? address.Uri : UriOf(viaNode, typeof(T));
+                try
+                {
+                    mChannel = mFactory.CreateChannel(address, via);
+                }
+                catch (System.Net.Sockets.SocketException e)
+                {
+                    // Mono's net.tcp connects when the channel is created and lets the socket error
+                    // through; WCF reports a node that does not listen as EndpointNotFoundException.
+                    mFactory.Abort();
+                    throw new EndpointNotFoundException("Could not connect to " + via + ".", e);
+                }
             }
 
             public T Proxy { get { return mChannel; } }

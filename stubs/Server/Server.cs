@@ -53,6 +53,40 @@ namespace StandInServer
         {
             ServiceEndpoint endpoint = host.AddServiceEndpoint(contract, binding, path);
             Faults.Declare(endpoint.Contract);
+            endpoint.Behaviors.Add(new MatchByPath());
+        }
+
+        /// <summary>
+        /// Accepts a message by the path its To header names, whatever node: a call sent through a
+        /// local service with a via address is addressed to the central node's path. Mono ignores the
+        /// service behavior's AddressFilterMode.Any (and a match-all filter would let every endpoint
+        /// of a contract on the port take the message), so each endpoint matches its own path.
+        /// </summary>
+        private class MatchByPath : IEndpointBehavior
+        {
+            public void AddBindingParameters(ServiceEndpoint endpoint, System.ServiceModel.Channels.BindingParameterCollection parameters) { }
+            public void ApplyClientBehavior(ServiceEndpoint endpoint, System.ServiceModel.Dispatcher.ClientRuntime runtime) { }
+            public void ApplyDispatchBehavior(ServiceEndpoint endpoint, System.ServiceModel.Dispatcher.EndpointDispatcher dispatcher)
+            {
+                dispatcher.AddressFilter = new PathFilter(endpoint.Address.Uri.AbsolutePath);
+            }
+            public void Validate(ServiceEndpoint endpoint) { }
+        }
+
+        private class PathFilter : System.ServiceModel.Dispatcher.MessageFilter
+        {
+            private readonly string mPath;
+            public PathFilter(string path) { mPath = path; }
+            public override bool Match(System.ServiceModel.Channels.Message message)
+            {
+                Uri to = message.Headers.To;
+                return to != null && string.Equals(to.AbsolutePath, mPath, StringComparison.OrdinalIgnoreCase);
+            }
+            public override bool Match(System.ServiceModel.Channels.MessageBuffer buffer)
+            {
+                using (var message = buffer.CreateMessage())
+                    return Match(message);
+            }
         }
 
         public void Dispose()
