@@ -74,6 +74,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.DataContract.Model
 
     /// <summary>Where a central model lives: its host node and its path relative to the host's root.</summary>
     [DataContract]
+    [KnownType(typeof(ModelPath))]
     public class ModelLocation
     {
         [DataMember] public string CentralServer { get; set; }
