@@ -17,17 +17,13 @@ namespace Tests
         /// </summary>
         private static TestServer ServerWithLocalNode(string directCentral)
         {
-            ForgetLocalNode();
+            TestServer.ForgetAccelerator();
             var server = new TestServer(withAccelerator: true);
             server.WriteProfile("[DataStorageServer]\nRSACCELERATOR2014=" + server.Accelerator + "\n[DataStorageClient]\nClientSideAsyncUploadDirectCentral=" + directCentral + "\n");
             FilesTests.CreateModel(server, "Projects/Tower.rvt");
             return server;
         }
 
-        private static void ForgetLocalNode()
-        {
-            typeof(ServerInfo).GetField("sCurrentRevitServerAccelerator", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, string.Empty);
-        }
 
         private static bool WaitUntilReady(AsyncFileUploadHelper helper)
         {
@@ -89,7 +85,7 @@ namespace Tests
             }
             finally
             {
-                ForgetLocalNode();
+                TestServer.ForgetAccelerator();
                 Directory.Delete(work, true);
             }
         }
@@ -119,7 +115,7 @@ namespace Tests
             }
             finally
             {
-                ForgetLocalNode();
+                TestServer.ForgetAccelerator();
                 Directory.Delete(work, true);
             }
         }

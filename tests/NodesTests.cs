@@ -27,11 +27,6 @@ namespace Tests
         /// 001 keeps the accelerator in a process-wide cache once it is non-empty (and under Mono
         /// SetCurrentRevitServerAccelerator cannot clear it): empty it around the tests that read it.
         /// </summary>
-        private static void ForgetAccelerator()
-        {
-            typeof(Info).GetField("sCurrentRevitServerAccelerator", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, string.Empty);
-        }
 
         [Fact]
         public void HostNodesAreTheListedNodesThatAnswerAsHosts()
@@ -67,7 +62,7 @@ namespace Tests
         {
             using (var server = new TestServer(withAccelerator: true))
             {
-                ForgetAccelerator();
+                TestServer.ForgetAccelerator();
                 try
                 {
                     Assert.Equal(string.Empty, Info.CurrentRevitServerAccelerator());
@@ -91,7 +86,7 @@ namespace Tests
                 finally
                 {
                     DataStorageServices.RevitDBService.ServerUIDisabled = false;
-                    ForgetAccelerator();
+                    TestServer.ForgetAccelerator();
                 }
             }
         }

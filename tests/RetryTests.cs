@@ -82,7 +82,7 @@ namespace Tests
             using (var server = new TestServer(withAccelerator: true, startAccelerator: false))
             {
                 server.WriteProfile("[DataStorageServer]\nRSACCELERATOR2014=" + server.Accelerator + "\n");
-                ForgetAccelerator();
+                TestServer.ForgetAccelerator();
                 try
                 {
                     ModelIdentity identity = Models.Create(server, "Tower.rvt");
@@ -100,7 +100,7 @@ namespace Tests
                 }
                 finally
                 {
-                    ForgetAccelerator();
+                    TestServer.ForgetAccelerator();
                 }
             }
         }
@@ -133,9 +133,5 @@ namespace Tests
         }
 
         /// <summary>001's ServerInfo keeps the accelerator it read for the process; the test's is cleared before and after.</summary>
-        private static void ForgetAccelerator()
-        {
-            typeof(ServerInfo).GetField("sCurrentRevitServerAccelerator", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, string.Empty);
-        }
     }
 }

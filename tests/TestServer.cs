@@ -37,6 +37,16 @@ namespace Tests
             Server = new Server(Root, new[] { Host }, Accelerator != null && startAccelerator ? new[] { Accelerator } : new string[0]);
         }
 
+        /// <summary>
+        /// Clears the accelerator part 001 caches for the process once read: under Mono its setter cannot
+        /// store the user-scope variable, so the cache cannot be reset through the library.
+        /// </summary>
+        public static void ForgetAccelerator()
+        {
+            typeof(DataStorageClient.ServerInfo).GetField("sCurrentRevitServerAccelerator", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, string.Empty);
+        }
+
         public void WriteProfile(string text)
         {
             File.WriteAllText(Path.Combine(Settings, "profile.ini"), text);
@@ -45,6 +55,7 @@ namespace Tests
         public void Dispose()
         {
             Server.Dispose();
+            ForgetAccelerator();
             DataStorageClient.NodeInfoManager.Instance.ConnectionState = DataStorageClient.ConnectionState.None;
             CommandServiceClient.ServerInfo.ConnectionState = CommandServiceClient.ServerInfo.ConnectionStateEnum.None;
             Autodesk.Revit.RS.Common.ClientServer.Proxy.ProxyProvider.Instance.ClearProxyCache();

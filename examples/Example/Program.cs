@@ -1,9 +1,11 @@
 // Example: a program using DataStorageClient against one node. It asks whether the node's service is
 // alive and whether the node is a host; on a host it creates a model, lists the model's folder and
-// identifies the model by its path, printing what the server answered.
+// identifies the model by its path, uploads a data file to it and exports the model to one local file,
+// printing what the server answered.
 //   Example [node]        (node: name[:port], default localhost:18808)
 using System;
 using System.Collections;
+using System.IO;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Model;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
 using DataStorageClient;
@@ -45,6 +47,15 @@ namespace Example
 
                 ModelIdentity identified = DataStorageDataClient.IdentifyModel(token, node, modelPath, false);
                 Console.WriteLine("Identified " + modelPath + ": " + identified + (identified == created ? " (the created model)" : " (not the created model)"));
+
+                var modelToken = new ServiceModelSessionToken(created, Environment.UserName, Environment.MachineName, Guid.NewGuid().ToString());
+                modelToken.ModelLocation = new ModelLocation(node, modelPath);
+                string dataFile = Path.GetTempFileName();
+                File.WriteAllText(dataFile, "model data");
+                Console.WriteLine("Uploaded ModelData.dat: " + DataStorageDataClient.UploadFile(modelToken, dataFile, "ModelData.dat"));
+                string exported = Path.Combine(Path.GetTempPath(), "Example-export.rvt");
+                bool done = DataStorageToolClient.CreateRvtFileFromCentralModel(new ModelLocation(node, modelPath), exported, Environment.UserName, string.Empty, false, true);
+                Console.WriteLine("Exported to one local file " + exported + ": " + done + " (" + new FileInfo(exported).Length + " bytes)");
                 return 0;
             }
             catch (Exception e)
