@@ -20,7 +20,7 @@ namespace Tests
             TestServer.ForgetAccelerator();
             var server = new TestServer(withAccelerator: true);
             server.WriteProfile("[DataStorageServer]\nRSACCELERATOR2014=" + server.Accelerator + "\n[DataStorageClient]\nClientSideAsyncUploadDirectCentral=" + directCentral + "\n");
-            FilesTests.CreateModel(server, "Projects/Tower.rvt");
+            Models.Create(server, "Projects/Tower.rvt");
             return server;
         }
 
@@ -46,7 +46,7 @@ namespace Tests
         [InlineData("0")]
         public void SavedFilesUploadDirectlyOrThroughTheLocalNode(string directCentral)
         {
-            string work = FilesTests.TempFile(null);
+            string work = Models.TempFile(null);
             Directory.CreateDirectory(work);
             try
             {
@@ -93,7 +93,7 @@ namespace Tests
         [Fact]
         public void AFailedUploadFailsTheCommit()
         {
-            string work = FilesTests.TempFile(null);
+            string work = Models.TempFile(null);
             Directory.CreateDirectory(work);
             try
             {

@@ -23,7 +23,7 @@ namespace Tests
         private static void AssertUnlocked(TestServer server, ModelIdentity identity, string path)
         {
             ArrayList files;
-            Assert.Equal(ValidationStatus.Valid, DataStorageClient.DataStorageDataClient.GetListOfModelDataFilesWithoutLocking(FilesTests.Token(server, identity, path, "other"), out files));
+            Assert.Equal(ValidationStatus.Valid, DataStorageClient.DataStorageDataClient.GetListOfModelDataFilesWithoutLocking(Models.Token(server, identity, path, "other"), out files));
         }
 
         [Fact]
@@ -31,8 +31,8 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                var identity = FilesTests.CreateModel(server, "Projects/Tower.rvt", "Stream1.dat", "Stream2.dat");
-                string folder = FilesTests.TempFile(null);
+                var identity = Models.Create(server, "Projects/Tower.rvt", "Stream1.dat", "Stream2.dat");
+                string folder = Models.TempFile(null);
                 string destination = Path.Combine(folder, "Tower.rvt"), backup = Path.Combine(folder, "Tower_backup");
                 Directory.CreateDirectory(backup);
 
@@ -50,9 +50,9 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                var identity = FilesTests.CreateModel(server, "Tower.rvt", "Stream1.dat");
+                var identity = Models.Create(server, "Tower.rvt", "Stream1.dat");
                 var location = new ModelLocation(server.Host, "Tower.rvt");
-                string existing = FilesTests.TempFile("old"), destination = FilesTests.TempFile(null);
+                string existing = Models.TempFile("old"), destination = Models.TempFile(null);
                 long calls = server.Server.Store.CallsServed;
 
                 Assert.Throws<DataStorageClient.Exceptions.DestinationPathExistsException>(() =>
@@ -74,9 +74,9 @@ namespace Tests
         {
             using (var server = new TestServer(withAccelerator: true, startAccelerator: false))
             {
-                var identity = FilesTests.CreateModel(server, "Tower.rvt", "Stream1.dat");
+                var identity = Models.Create(server, "Tower.rvt", "Stream1.dat");
                 var token = new ServiceSessionToken("ann", "pc1", Guid.NewGuid().ToString());
-                string source = identity.IdentityGUID + "/Stream1.dat", target = FilesTests.TempFile(null);
+                string source = identity.IdentityGUID + "/Stream1.dat", target = Models.TempFile(null);
 
                 // The accelerator does not answer: the client fails over and fetches from the host.
                 Assert.True(CommandServiceClient.DataStorageDataClient.DownloadFile(token, source, target, server.Accelerator, server.Host));
@@ -93,8 +93,8 @@ namespace Tests
         {
             using (var server = new TestServer(withAccelerator: true))
             {
-                var identity = FilesTests.CreateModel(server, "Projects/Tower.rvt", "Stream1.dat", "Stream2.dat");
-                string destination = FilesTests.TempFile(null);
+                var identity = Models.Create(server, "Projects/Tower.rvt", "Stream1.dat", "Stream2.dat");
+                string destination = Models.TempFile(null);
 
                 Assert.True(CommandServiceClient.DataStorageToolClient.CreateRvtFileFromCentralModel("Projects/Tower.rvt", destination, server.Accelerator, server.Host, "ann", false, false));
 

@@ -11,35 +11,14 @@ namespace Tests
 {
     public class FilesTests
     {
-        internal static ModelIdentity CreateModel(TestServer server, string path, params string[] dataFiles)
-        {
-            var identity = server.Server.Store.CreateModel(path, ProductReleaseVersion.Release2014, DataFormatVersion.DataFormatV2014, PermissionsFormatVersion.PermissionsV2014);
-            foreach (string file in dataFiles)
-                File.WriteAllText(Path.Combine(server.Server.Store.FullPath(path), "data", file), "content of " + file);
-            return identity;
-        }
-
-        internal static ServiceModelSessionToken Token(TestServer server, ModelIdentity identity, string path, string user = "ann")
-        {
-            return new ServiceModelSessionToken(identity, user, "pc1", Guid.NewGuid().ToString()) { ModelLocation = new ModelLocation(server.Host, path) };
-        }
-
-        internal static string TempFile(string text)
-        {
-            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            if (text != null)
-                File.WriteAllText(path, text);
-            return path;
-        }
-
         [Fact]
         public void UploadedFileIsListedSizedDownloadedAndDeleted()
         {
             using (var server = new TestServer())
             {
-                var identity = CreateModel(server, "Projects/Tower.rvt");
-                var token = Token(server, identity, "Projects/Tower.rvt");
-                string source = TempFile("twelve bytes"), target = TempFile(null), privateTarget = TempFile(null);
+                var identity = Models.Create(server, "Projects/Tower.rvt");
+                var token = Models.Token(server, identity, "Projects/Tower.rvt");
+                string source = Models.TempFile("twelve bytes"), target = Models.TempFile(null), privateTarget = Models.TempFile(null);
 
                 Assert.True(DataStorageDataClient.UploadFile(token, source, "local/copy/Stream1.dat"));
                 ArrayList files;
@@ -64,9 +43,9 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                var identity = CreateModel(server, "Tower.rvt", "Stream1.dat");
-                var token = Token(server, identity, "Tower.rvt");
-                string target = TempFile(null);
+                var identity = Models.Create(server, "Tower.rvt", "Stream1.dat");
+                var token = Models.Token(server, identity, "Tower.rvt");
+                string target = Models.TempFile(null);
 
                 // A missing permissions file goes through the permissions handler; the data path
                 // reports the same server fault as a data error.
@@ -77,7 +56,7 @@ namespace Tests
                 Assert.Throws<CentralModelIncompatibleOverwrittenException>(() =>
                     DataStorageDataClient.DownloadFile(token, "Stream1.dat", target, new EpisodeGuid(Guid.NewGuid())));
                 Assert.Throws<ServerModelMissingException>(() =>
-                    DataStorageDataClient.UploadFile(Token(server, new ModelIdentity(new GUIDValue(Guid.NewGuid())), "Tower.rvt"), TempFile("x"), "ElementPermissions.dat"));
+                    DataStorageDataClient.UploadFile(Models.Token(server, new ModelIdentity(new GUIDValue(Guid.NewGuid())), "Tower.rvt"), Models.TempFile("x"), "ElementPermissions.dat"));
             }
         }
 
@@ -86,9 +65,9 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                var identity = CreateModel(server, "Tower.rvt", "Stream1.dat");
-                var ann = Token(server, identity, "Tower.rvt");
-                var bob = Token(server, identity, "Tower.rvt", "bob");
+                var identity = Models.Create(server, "Tower.rvt", "Stream1.dat");
+                var ann = Models.Token(server, identity, "Tower.rvt");
+                var bob = Models.Token(server, identity, "Tower.rvt", "bob");
                 var bobOlder = new ServiceModelSessionToken(identity, "bob", "pc1", Guid.NewGuid().ToString()) { ModelPath = new ModelPath(server.Host, "Tower.rvt") };
                 ArrayList files;
                 EpisodeGuid episode;
@@ -108,7 +87,7 @@ namespace Tests
                 Assert.Equal(ValidationStatus.IssueBadData, CommandServiceClient.DataStorageDataClient.GetListOfModelDataFilesWithoutLocking(bobOlder, out files, server.Host));
 
                 var missing = new ModelIdentity(new GUIDValue(Guid.NewGuid()));
-                Assert.Equal(ValidationStatus.NotExists, DataStorageDataClient.GetListOfModelDataFilesWithoutLocking(Token(server, missing, "Gone.rvt"), out files));
+                Assert.Equal(ValidationStatus.NotExists, DataStorageDataClient.GetListOfModelDataFilesWithoutLocking(Models.Token(server, missing, "Gone.rvt"), out files));
                 bobOlder.ModelIdentity = missing;
                 Assert.Equal(ValidationStatus.MissingModel, CommandServiceClient.DataStorageDataClient.GetListOfModelDataFilesWithoutLocking(bobOlder, out files, server.Host));
             }

@@ -24,16 +24,16 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                ModelIdentity id = NewModel(server);
+                ModelIdentity id = Models.Create(server, Path1);
                 var client = new ModelServiceClient();
-                Commit(server, client, Token(server, id, "bob"), 0, "first", "a", "alpha", "b", "beta");
+                Commit(server, client, Models.Token(server, id, Path1, "bob"), 0, "first", "a", "alpha", "b", "beta");
 
                 bool conflicts;
-                Assert.Equal("a=1:alpha,b=1:beta", Read(server, client, Token(server, id, "alice"), 0, out conflicts));
+                Assert.Equal("a=1:alpha,b=1:beta", Read(server, client, Models.Token(server, id, Path1, "alice"), 0, out conflicts));
                 Assert.True(conflicts); // bob's changes since alice's version
-                Assert.Equal("", Read(server, client, Token(server, id, "alice"), 1, out conflicts));
+                Assert.Equal("", Read(server, client, Models.Token(server, id, Path1, "alice"), 1, out conflicts));
                 Assert.False(conflicts);
-                Read(server, client, Token(server, id, "bob"), 0, out conflicts);
+                Read(server, client, Models.Token(server, id, Path1, "bob"), 0, out conflicts);
                 Assert.False(conflicts); // only his own changes
             }
         }
@@ -43,9 +43,9 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                ModelIdentity id = NewModel(server);
+                ModelIdentity id = Models.Create(server, Path1);
                 var client = new ModelServiceClient();
-                ServiceModelSessionToken alice = Token(server, id, "alice");
+                ServiceModelSessionToken alice = Models.Token(server, id, Path1, "alice");
                 Commit(server, client, alice, 0, "first", "a", "alpha", "b", "beta");
 
                 var episode = new EpisodeGuid(Guid.NewGuid());
@@ -67,9 +67,9 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                ModelIdentity id = NewModel(server);
+                ModelIdentity id = Models.Create(server, Path1);
                 var client = new ModelServiceClient();
-                ServiceModelSessionToken alice = Token(server, id, "alice");
+                ServiceModelSessionToken alice = Models.Token(server, id, Path1, "alice");
                 Commit(server, client, alice, 0, "first", "a", "alpha");
 
                 ModelDataAccessToken access = client.BeginWriteData(alice, V(1));
@@ -89,9 +89,9 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                ModelIdentity id = NewModel(server);
+                ModelIdentity id = Models.Create(server, Path1);
                 File.WriteAllText(Path.Combine(server.Server.Store.FullPath(Path1), NodeService.PermissionsFileName), "E7=alice\nE8=alice\n");
-                ServiceModelSessionToken alice = Token(server, id, "alice"), bob = Token(server, id, "bob");
+                ServiceModelSessionToken alice = Models.Token(server, id, Path1, "alice"), bob = Models.Token(server, id, Path1, "bob");
                 var client = new ModelServiceClient();
                 var log = new StringWriter();
                 var listener = new TextWriterTraceListener(log);
@@ -140,9 +140,9 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                ModelIdentity id = NewModel(server);
+                ModelIdentity id = Models.Create(server, Path1);
                 var client = new ModelServiceClient();
-                ServiceModelSessionToken alice = Token(server, id, "alice");
+                ServiceModelSessionToken alice = Models.Token(server, id, Path1, "alice");
                 Dictionary<string, long> before = client.GatherServerStatistics(alice, true, true).Statistics;
                 Assert.Equal(new long[] { 1, 0 }, new[] { before["Models"], before["Resources"] });
 
@@ -163,16 +163,16 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                ModelIdentity id = NewModel(server);
+                ModelIdentity id = Models.Create(server, Path1);
                 var client = new ModelServiceClient();
-                ServiceModelSessionToken alice = Token(server, id, "alice"), bob = Token(server, id, "bob");
+                ServiceModelSessionToken alice = Models.Token(server, id, Path1, "alice"), bob = Models.Token(server, id, Path1, "bob");
                 Commit(server, client, alice, 0, "first", "a", "alpha");
                 ModelDataAccessToken access;
                 bool conflicts;
 
                 Assert.Throws<CentralModelHasNewVersionException>(() => client.BeginWriteData(alice, V(0)));
                 Assert.Throws<CentralModelDataAccessTokenInvalidException>(() => client.EndReadData(alice, new ModelDataAccessToken(Guid.NewGuid())));
-                var missing = Token(server, new ModelIdentity(new GUIDValue(Guid.NewGuid())), "alice");
+                var missing = Models.Token(server, new ModelIdentity(new GUIDValue(Guid.NewGuid())), Path1, "alice");
                 Assert.Throws<CentralModelMissingException>(() => client.BeginReadData(missing, V(0), out access, out conflicts));
 
                 TimeSpan lifetime = NodeService.DataAccessTokenLifetime, patience = PatientModelAccessService.MaxWait;
@@ -208,8 +208,8 @@ namespace Tests
         {
             using (var server = new TestServer())
             {
-                ModelIdentity id = NewModel(server);
-                ServiceModelSessionToken alice = Token(server, id, "alice"), bob = Token(server, id, "bob");
+                ModelIdentity id = Models.Create(server, Path1);
+                ServiceModelSessionToken alice = Models.Token(server, id, Path1, "alice"), bob = Models.Token(server, id, Path1, "bob");
                 var writer = new ModelServiceClient();
                 ModelDataAccessToken writing = writer.BeginWriteData(bob, V(0));
                 var told = new List<string>();
@@ -225,16 +225,6 @@ namespace Tests
                 Assert.Equal(new[] { server.Host + "|" + Path1 + "|BeginReadData" }, told);
                 reader.EndReadData(alice, reading);
             }
-        }
-
-        private static ModelIdentity NewModel(TestServer server)
-        {
-            return server.Server.Store.CreateModel(Path1, ProductReleaseVersion.Release2014, DataFormatVersion.DataFormatV2014, PermissionsFormatVersion.PermissionsV2014);
-        }
-
-        private static ServiceModelSessionToken Token(TestServer server, ModelIdentity id, string user)
-        {
-            return new ServiceModelSessionToken(id, user, "machine-" + user, Guid.NewGuid().ToString()) { ModelLocation = new ModelLocation(server.Host, Path1) };
         }
 
         private static ModelVersion V(int number)

@@ -15,12 +15,24 @@ using Data002 = CommandServiceClient.DataStorageDataClient;
 
 namespace Tests
 {
-    /// <summary>Models and tokens the model, lock and retry tests share.</summary>
+    /// <summary>Models, tokens and files the tests share.</summary>
     internal static class Models
     {
-        public static ModelIdentity Create(TestServer server, string path)
+        /// <summary>A model made on the store, with the given data files ("content of &lt;name&gt;").</summary>
+        public static ModelIdentity Create(TestServer server, string path, params string[] dataFiles)
         {
-            return server.Server.Store.CreateModel(path, ProductReleaseVersion.Release2013, DataFormatVersion.DataFormatV2013, PermissionsFormatVersion.PermissionsV2013);
+            var identity = server.Server.Store.CreateModel(path, ProductReleaseVersion.Release2013, DataFormatVersion.DataFormatV2013, PermissionsFormatVersion.PermissionsV2013);
+            foreach (string file in dataFiles)
+                File.WriteAllText(Path.Combine(server.Server.Store.FullPath(path), Store.DataFolderName, file), "content of " + file);
+            return identity;
+        }
+
+        public static string TempFile(string text)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            if (text != null)
+                File.WriteAllText(path, text);
+            return path;
         }
 
         public static ServiceSessionToken User(string user = "alice") { return new ServiceSessionToken(user, "machine", Guid.NewGuid().ToString()); }

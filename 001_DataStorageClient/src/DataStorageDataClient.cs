@@ -34,7 +34,7 @@ namespace DataStorageClient
             }
         }
 
-        private static void handleException(Exception e, ServiceSessionToken sessionToken)
+        internal static void handleException(Exception e, ServiceSessionToken sessionToken)
         {
             ServiceModelSessionToken st = null;
             if (sessionToken != null && sessionToken is ServiceModelSessionToken)

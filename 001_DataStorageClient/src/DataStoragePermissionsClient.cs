@@ -1,6 +1,5 @@
 using System;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
-using DataStorageClient.Exceptions;
 
 namespace DataStorageClient
 {
@@ -10,35 +9,17 @@ namespace DataStorageClient
     public static class DataStoragePermissionsClient
     {
         /// <summary>
-        /// Like DataStorageDataClient.handleException, with the permission faults mapped right
-        /// after communication failures; the specific permission types are tried first.
+        /// The permission faults are mapped first, the specific types before the general ones; anything
+        /// else goes through DataStorageDataClient's handler chain.
         /// </summary>
         public static void handleException(Exception e, ServiceSessionToken sessionToken)
         {
-            if (e is ServerCommandSkippedException)
-                throw e;
-            if (DataStorageExceptionHandlerUtility.HandleServiceCommunicationException(e))
-                return;
             if (DataStorageExceptionHandlerUtility.HandlePermissionsRelatedException(e))
                 return;
             if (DataStorageExceptionHandlerUtility.HandleServicePermissionException(e))
                 return;
-            if (DataStorageExceptionHandlerUtility.HandleModelMissingException(e, sessionToken as ServiceModelSessionToken))
-                return;
-            if (DataStorageExceptionHandlerUtility.HandleModelCorruptedException(e))
-                return;
-            if (DataStorageExceptionHandlerUtility.HandleModelLockAbortedException(e))
-                return;
-            if (DataStorageExceptionHandlerUtility.HandleModelIncompatibleOldVersionException(e))
-                return;
-            if (DataStorageExceptionHandlerUtility.HandleAuthorizationException(e))
-                return;
-            if (DataStorageExceptionHandlerUtility.HandleIncompatibleOverwritten(e))
-                return;
-            if (DataStorageExceptionHandlerUtility.HandleServerLowDiskSpaceException(e))
-                return;
 
-            DataStorageExceptionHandlerUtility.HandleServiceDataException(e);
+            DataStorageDataClient.handleException(e, sessionToken);
         }
 
         /// <summary>

@@ -111,9 +111,9 @@ namespace StandInServer
             {
                 string folder = Store.ModelFolder(sessionToken.ModelIdentity);
                 Dictionary<string, string> record = Store.Read(folder);
-                if (IsSet(record, "ReadOnly") || IsSet(record, "AdminLocked"))
+                if (Flag(record, "ReadOnly") || Flag(record, "AdminLocked"))
                     throw new FaultException<ModelAccessDeniedFault>(new ModelAccessDeniedFault(), "The model is locked or read-only.");
-                if (LocalVersion(localModelVersion) < int.Parse(record["Version"]))
+                if (LocalVersion(localModelVersion) < VersionOf(record))
                     throw new FaultException<ModelHasNewVersionFault>(new ModelHasNewVersionFault(), "The central model has a newer version (" + record["Version"] + ").");
                 CheckContention(folder, true);
                 AccessSession session = Open(folder, sessionToken, true);
@@ -159,7 +159,7 @@ namespace StandInServer
             {
                 AccessSession session = Session(request.SessionToken, request.DataAccessToken, true);
                 Dictionary<string, string> record = Store.Read(session.Folder);
-                int version = int.Parse(record["Version"]);
+                int version = VersionOf(record);
                 if (version != session.BaseVersion)
                     throw new FaultException<ModelHasNewVersionFault>(new ModelHasNewVersionFault(), "The central model changed during the write (" + version + ").");
                 version++;
@@ -273,12 +273,6 @@ namespace StandInServer
         private static int LocalVersion(ModelVersion localModelVersion)
         {
             return localModelVersion == null || localModelVersion.VersionNumber == null ? -1 : localModelVersion.VersionNumber.Number;
-        }
-
-        private static bool IsSet(Dictionary<string, string> record, string key)
-        {
-            string value;
-            return record.TryGetValue(key, out value) && string.Equals(value, "True", StringComparison.OrdinalIgnoreCase);
         }
 
         // ---- sessions (callers hold Store.Sync) ----

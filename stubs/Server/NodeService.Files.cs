@@ -143,23 +143,16 @@ namespace StandInServer
         }
 
         /// <summary>
-        /// True when another user holds the model's data lock (the "Owner" line of its data-lock record
-        /// datalock.txt), or the record is being changed right now: its data may change while read.
+        /// True when another user holds the model's data lock, or its lock record is being changed right
+        /// now: the model's data may change while read.
         /// </summary>
-        private static bool IsDataLockedByAnother(string modelFolder, ServiceSessionToken sessionToken)
+        private bool IsDataLockedByAnother(string modelFolder, ServiceSessionToken sessionToken)
         {
-            string path = Path.Combine(modelFolder, "datalock.txt");
             try
             {
-                if (!File.Exists(path))
-                    return false;
-                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)))
-                {
-                    string owner = reader.ReadToEnd().Split('\r', '\n').Where(line => line.StartsWith("Owner=")).Select(line => line.Substring(6)).FirstOrDefault();
-                    return owner != null && !string.Equals(owner, sessionToken.UserName, StringComparison.OrdinalIgnoreCase);
-                }
+                return Store.OnDataLock(modelFolder, dataLock => dataLock.ContainsKey("Owner") && !HeldBy(dataLock, sessionToken));
             }
-            catch (IOException)
+            catch (FaultException<DataLockContentionFault>)
             {
                 return true;
             }

@@ -7,7 +7,7 @@ using Autodesk.Revit.RS.Common.ClientServer.DataContract.SessionToken;
 namespace StandInServer
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple,
-        AddressFilterMode = AddressFilterMode.Any, IncludeExceptionDetailInFaults = true)]
+        IncludeExceptionDetailInFaults = true)]
     public partial class NodeService : Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model.IModelService,
         Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Local.ILocalService,
         DataStorage.Local.ServiceContracts.ILocalService,
