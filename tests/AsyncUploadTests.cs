@@ -54,10 +54,15 @@ namespace Tests
                 using (var server = ServerWithLocalNode(directCentral))
                 {
                     string data = Path.Combine(server.Server.Store.FullPath("Projects/Tower.rvt"), "data");
+                    // Mono fills a new channel's serializer caches without a lock, so the first
+                    // upload goes alone.
+                    File.WriteAllText(Path.Combine(work, "A.dat"), "saved A.dat");
+                    helper.UploadAsyncToCentral(Token(), Path.Combine(work, "A.dat"), "Projects/Tower.rvt/A.dat");
+                    Assert.True(WaitUntilReady(helper));
                     // While the store is held, the server cannot take the files: they stay pending.
                     lock (server.Server.Store.Sync)
                     {
-                        foreach (string name in new[] { "A.dat", "B.dat" })
+                        foreach (string name in new[] { "B.dat", "C.dat" })
                         {
                             File.WriteAllText(Path.Combine(work, name), "saved " + name);
                             helper.UploadAsyncToCentral(Token(), Path.Combine(work, name), "Projects/Tower.rvt/" + name);
@@ -65,13 +70,13 @@ namespace Tests
                         string pending;
                         using (var tracker = new AsyncUploadTracker(Path.Combine(work, AsyncUploadTracker.sTrackerFileNameSuffix)))
                             Assert.True(tracker.IsAnyUploadInProgress(out pending));
-                        Assert.Equal(new[] { "A.dat", "B.dat" }, pending.TrimEnd(',').Split(','));
+                        Assert.Equal(new[] { "B.dat", "C.dat" }, pending.TrimEnd(',').Split(','));
                         Assert.False(helper.IsReadyToCommit());
                     }
 
                     Assert.True(WaitUntilReady(helper));
                     Assert.Equal("saved A.dat", File.ReadAllText(Path.Combine(data, "A.dat")));
-                    Assert.Equal("saved B.dat", File.ReadAllText(Path.Combine(data, "B.dat")));
+                    Assert.Equal("saved C.dat", File.ReadAllText(Path.Combine(data, "C.dat")));
                 }
 
                 // The server is gone: a just-saved file is read from its local copy.

@@ -45,6 +45,11 @@ namespace StandInServer
             foreach (string permissions in new[] { "/PermissionsCentralService/PermissionsCentralService.svc/netTcp", "/PermissionsCentralService/PermissionsCentralService.svc/netTcpStreaming" })
                 Add(host, typeof(DataStorage.Permissions.ServiceContracts.IPermissionsCentralService), binding, permissions);
             host.Open();
+            // Mono opens an endpoint's instance context on its first call without a lock, so two
+            // first calls at once fail one of them: they are opened here.
+            foreach (System.ServiceModel.Dispatcher.ChannelDispatcher dispatcher in host.ChannelDispatchers)
+                foreach (var endpoint in dispatcher.Endpoints)
+                    endpoint.DispatchRuntime.SingletonInstanceContext.Open();
             mHosts.Add(host);
             Nodes.Add(service.Node);
         }
