@@ -29,7 +29,10 @@ namespace StandInServer
         {
             var host = new ServiceHost(service, new Uri("net.tcp://" + service.Node));
             var binding = DataStorageUtils.GetTcpNonStreamingBinding();
-            binding.ReceiveTimeout = TimeSpan.FromHours(1);
+            // Mono accepts a connection with the receive timeout and can miss the wake-up of a
+            // connection that arrives as an accept begins: it is then taken when that accept times
+            // out. A short timeout bounds the wait; idle sessions stay open.
+            binding.ReceiveTimeout = TimeSpan.FromSeconds(2);
             Add(host, typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model.IModelService), binding, ProxyProvider.PathOf(typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Model.IModelService)));
             Add(host, typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Local.ILocalService), binding, ProxyProvider.PathOf(typeof(Autodesk.Revit.RS.Common.ClientServer.ServiceContract.Local.ILocalService)));
             // The direct channels: the local service (which also takes calls sent through it with a
@@ -44,6 +47,8 @@ namespace StandInServer
                 Add(host, typeof(DataStorage.Data.ServiceContracts.IDataService), binding, data);
             foreach (string permissions in new[] { "/PermissionsCentralService/PermissionsCentralService.svc/netTcp", "/PermissionsCentralService/PermissionsCentralService.svc/netTcpStreaming" })
                 Add(host, typeof(DataStorage.Permissions.ServiceContracts.IPermissionsCentralService), binding, permissions);
+            // Mono's default throttle takes 10 sessions a node; clients keep cached channels open.
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentCalls = 1000, MaxConcurrentInstances = 1000 });
             host.Open();
             // Mono opens an endpoint's instance context on its first call without a lock, so two
             // first calls at once fail one of them: they are opened here.
