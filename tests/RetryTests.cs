@@ -67,6 +67,7 @@ namespace Tests
                 {
                     Assert.Throws<ServerCommandSkippedException>(() => Data001.ModelExists(Models.User(), server.Host, "Tower.rvt"));
                     Assert.Throws<ServerCommandSkippedException>(() => Data001.UnlockData(Models.Token(server, identity, "Tower.rvt")));
+                    Assert.Throws<CS.Exceptions.ServerCommandSkippedException>(() => Data002.IsServiceAlive(Models.User(), server.Host, server.Host));
                 }
                 finally
                 {

@@ -34,5 +34,21 @@ namespace CommandServiceClient
          DataStorageClientUtils.LogMessage("HostFailoverRetryAlgo: CommandServiceClient failing over to the host node.");
          ServerInfo.ConnectionState = ServerInfo.ConnectionStateEnum.Failover;
       }
+
+      /// <summary>
+      /// Runs the call through the base failover retry; a call refused before it is made reaches this
+      /// client's handlers as its own ServerCommandSkippedException.
+      /// </summary>
+      public override object retryMethod(System.MulticastDelegate del, ref object[] argList)
+      {
+         try
+         {
+            return base.retryMethod(del, ref argList);
+         }
+         catch (DataStorageClient.Exceptions.ServerCommandSkippedException e)
+         {
+            throw new CommandServiceClient.Exceptions.ServerCommandSkippedException(e.Message, e);
+         }
+      }
    }
 }
