@@ -1,6 +1,7 @@
 // Stand-in for the proxy library: opens WCF net.tcp channels to a node's services. Mono's net.tcp
 // serves streamed transfer for one request per connection only, so every variant uses the buffered
-// binding; "streamed", "fast" and "secured" differ only in timeouts. A node name may carry a port.
+// binding; "streamed" and "fast" differ only in timeouts, and the "secured" variants are the unsecured
+// ones. A node name may carry a port.
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
@@ -106,6 +107,10 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
                 try
                 {
                     mChannel = viaNode == null ? mFactory.CreateChannel(address) : mFactory.CreateChannel(address, UriOf(viaNode, typeof(T)));
+                    // A shared channel is opened here, under the cache lock: Mono's channel refuses a second open
+                    // while one is under way, as when several callers' first calls open it at once.
+                    if (shared)
+                        ((ICommunicationObject)mChannel).Open();
                 }
                 catch (System.Net.Sockets.SocketException e)
                 {
