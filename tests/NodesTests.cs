@@ -34,7 +34,7 @@ namespace Tests
             using (var server = new TestServer(withAccelerator: true))
             {
                 string dead = DeadNode();
-                File.WriteAllText(Path.Combine(server.Settings, "RSN.ini"),
+                File.WriteAllText(Path.Combine(server.Settings, "nodes.ini"),
                     string.Join(Environment.NewLine, server.Host, server.Accelerator, dead));
 
                 ArrayList nodes;
@@ -45,7 +45,7 @@ namespace Tests
                 Assert.False(Info.RevitServerHostNodes(out nodes));
                 Assert.Equal(new[] { server.Host }, nodes.ToArray());
 
-                File.Delete(Path.Combine(server.Settings, "RSN.ini"));
+                File.Delete(Path.Combine(server.Settings, "nodes.ini"));
                 Assert.False(Info.RevitServerNodes(out nodes));
                 Assert.Null(nodes);
                 Assert.False(Info.RevitServerHostNodes(out nodes));

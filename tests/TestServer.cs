@@ -11,7 +11,7 @@ namespace Tests
 {
     /// <summary>
     /// A stand-in server hosted in the test process on free loopback ports, with its own storage root
-    /// and settings folder (node list file RSN.ini naming the host, and profile.ini), which the library's
+    /// and settings folder (node list file nodes.ini naming the host, and profile.ini), which the library's
     /// stand-ins read through DATASTORAGE_SETTINGS.
     /// </summary>
     public sealed class TestServer : IDisposable
@@ -31,7 +31,7 @@ namespace Tests
             Root = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
             Settings = Root + "-settings";
             Directory.CreateDirectory(Settings);
-            File.WriteAllText(Path.Combine(Settings, "RSN.ini"), Host + Environment.NewLine);
+            File.WriteAllText(Path.Combine(Settings, "nodes.ini"), Host + Environment.NewLine);
             WriteProfile(string.Empty);
             Environment.SetEnvironmentVariable("DATASTORAGE_SETTINGS", Settings);
             Server = new Server(Root, new[] { Host }, Accelerator != null && startAccelerator ? new[] { Accelerator } : new string[0]);

@@ -6,7 +6,7 @@ namespace DataStorageClient
 {
     /// <summary>
     /// GeneralRetryAlgo that, when a call fails on communication, fails over from the accelerator
-    /// to the host node and runs the call once more.
+    /// to the host node and runs the general retry again.
     /// </summary>
     public class HostFailoverRetryAlgo : GeneralRetryAlgo
     {

@@ -1,5 +1,6 @@
-// Stand-in plumbing: declares on each operation of a contract the typed faults the clients' handlers
-// catch, so the stand-in server and the stand-in proxies exchange them as FaultException<T>.
+// Stand-in for the fault declarations that the real contract assemblies carry on their operations:
+// declares on each operation of a contract the typed faults the clients' handlers catch, so the
+// stand-in server and the stand-in proxies exchange them as FaultException<T>.
 using System;
 using System.ServiceModel.Description;
 using Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks;

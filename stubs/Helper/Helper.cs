@@ -38,12 +38,12 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Logging
 namespace Autodesk.Revit.RS.Common.ClientServer.Helper
 {
     /// <summary>
-    /// Reads the list of server nodes, one per line ('#' starts a comment), from RSN.ini in the given
+    /// Reads the list of server nodes, one per line ('#' starts a comment), from nodes.ini in the given
     /// install folder, or, when none is given, in the settings folder (DataStorageServices.Settings.Folder).
     /// </summary>
     public class NodeInfoIniFileHandler : IDisposable
     {
-        public const string FileName = "RSN.ini";
+        public const string FileName = "nodes.ini";
         private readonly string mPath;
 
         public NodeInfoIniFileHandler(string installDirectory)
@@ -141,7 +141,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Helper.Utils
         /// <summary>The path a user sees: the server's name and the model's relative path.</summary>
         public static string GetUserVisibleFullPathFromModelPath(ModelPath modelPath)
         {
-            return "RSN://" + modelPath.CentralServer + "/" + modelPath.RelativePath.Replace('\\', '/').TrimStart('/');
+            return modelPath.CentralServer + "/" + modelPath.RelativePath.Replace('\\', '/').TrimStart('/');
         }
 
         /// <summary>A stream file's path relative to the server root: the model GUID folder, then the file.</summary>
