@@ -123,11 +123,7 @@ namespace Autodesk.Revit.RS.Common.ClientServer.Proxy
 
             public bool IsUsable
             {
-                get
-                {
-                    var state = ((ICommunicationObject)mChannel).State;
-                    return state == CommunicationState.Created || state == CommunicationState.Opened;
-                }
+                get { return ((ICommunicationObject)mChannel).State == CommunicationState.Opened; }
             }
 
             /// <summary>A shared proxy stays open for the next caller; an unshared one is closed.</summary>
