@@ -132,7 +132,5 @@ namespace Tests
                 await holder;
             }
         }
-
-        /// <summary>001's ServerInfo keeps the accelerator it read for the process; the test's is cleared before and after.</summary>
     }
 }
