@@ -83,6 +83,7 @@ namespace Tests
                 string copy = Path.Combine(work, "copy.dat");
                 Assert.True(helper.DownloadFile(copy, "Projects/Tower.rvt/B.dat"));
                 Assert.Equal("saved B.dat", File.ReadAllText(copy));
+                Assert.False(helper.DownloadFile(Path.Combine(work, "none.dat"), "Projects/Tower.rvt/Other.dat"));
 
                 helper.CleanUp();
                 Assert.False(File.Exists(Path.Combine(work, "A.dat")));

@@ -84,6 +84,21 @@ namespace Tests
                 Models.SetRecord(server, identity, "AdminLocked", "True");
                 Assert.Throws<ServerAdminLockBusyException>(() => Data001.CommitSave(bob, new VersionNumber(2), "admin", episode, creation));
                 Assert.Equal("1", server.Server.Store.Read(server.Server.Store.ModelFolder(identity))["Version"]);
+
+                // Contention that clears while the save waits patiently: the save goes through.
+                Models.SetRecord(server, identity, "AdminLocked", "False");
+                var held = new System.Threading.ManualResetEventSlim();
+                var holder = System.Threading.Tasks.Task.Run(() =>
+                {
+                    using (Models.HoldLockRecord(server, identity))
+                    {
+                        held.Set();
+                        System.Threading.Thread.Sleep(1500);
+                    }
+                });
+                held.Wait();
+                Assert.Equal(identity, Data001.CommitSave(bob, new VersionNumber(2), "patient", episode, creation));
+                holder.Wait();
             }
         }
 

@@ -80,6 +80,20 @@ namespace Tests
                 Assert.StartsWith("Archive|", (string)Assert.Single(folders));
                 long written = File.GetLastWriteTimeUtc(Path.Combine(store.FullPath("Projects/Tower.rvt"), Store.RecordFileName)).ToFileTimeUtc();
                 Assert.Equal("Tower.rvt|" + written, Assert.Single(models));
+                // On a machine at UTC+2 the entry carries the local clock time, two hours later.
+                string zone = Environment.GetEnvironmentVariable("TZ");
+                Environment.SetEnvironmentVariable("TZ", "Etc/GMT-2");
+                TimeZoneInfo.ClearCachedData();
+                try
+                {
+                    Assert.True(Data001.ListSubFoldersAndModels(user, server.Host, "Projects", out folders, out models));
+                    Assert.Equal("Tower.rvt|" + (written + TimeSpan.FromHours(2).Ticks), Assert.Single(models));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("TZ", zone);
+                    TimeZoneInfo.ClearCachedData();
+                }
                 Assert.False(Data001.ListSubFoldersAndModels(user, server.Host, "Missing", out folders, out models));
                 Assert.Null(models);
 

@@ -93,18 +93,19 @@ namespace Tests
 
         /// <summary>
         /// 002 takes a given accelerator as it is; without one it reads the user, then the machine
-        /// variable, and when both are missing (always under Mono) returns empty without Failover.
+        /// variable, and when both are missing (always under Mono) returns empty and fails over.
         /// </summary>
         [Fact]
         public void CommandClientAcceleratorIsTheGivenOneOrNone()
         {
-            var state = Command.ConnectionStateEnum.None;
-            Command.ConnectionState = state;
+            Command.ConnectionState = Command.ConnectionStateEnum.None;
             Assert.Equal("accel:18809", Command.CurrentRevitServerAccelerator("accel:18809", "host"));
             Assert.Equal(" None ", Command.CurrentRevitServerAccelerator(" None ", "host"));
+            Assert.Equal(Command.ConnectionStateEnum.None, Command.ConnectionState);
             Assert.Equal(string.Empty, Command.CurrentRevitServerAccelerator(string.Empty, "host"));
+            Assert.Equal(Command.ConnectionStateEnum.Failover, Command.ConnectionState);
             Assert.Equal(string.Empty, Command.CurrentRevitServerAccelerator(null, "host"));
-            Assert.Equal(state, Command.ConnectionState);
+            Command.ConnectionState = Command.ConnectionStateEnum.None;
         }
     }
 }

@@ -71,11 +71,18 @@ namespace DataStorageClient
 
         /// <summary>
         /// The finalizer deletes the working copies. It runs on the finalizer thread, where an
-        /// exception from File.Delete would end the process.
+        /// exception from File.Delete would end the process, so a failure is only logged.
         /// </summary>
         ~AsyncFileUploadHelper()
         {
-            DeleteLocalCopyOfAllUploadedFiles();
+            try
+            {
+                DeleteLocalCopyOfAllUploadedFiles();
+            }
+            catch (Exception e)
+            {
+                DataStorageClientUtils.LogMessage("Exception occurred: " + e.ToString());
+            }
         }
 
         public void CleanUp()
@@ -231,11 +238,12 @@ namespace DataStorageClient
 
 		
         /// <summary>
-        /// Copies the local working copy when one exists. Returns true even when no entry matches,
-        /// so the caller cannot tell a copy from a miss.
+        /// Copies the local working copy when one exists. Returns false when no entry matches or a
+        /// copy fails.
         /// </summary>
         public bool DownloadFile(string strLocalDestFile, string strServerSrcFile)
         {
+            bool bCopied = false;
             foreach (UploadedFile file in m_listOfUploadedFiles)
             {
                 if (strServerSrcFile.Equals(file.ServerFile, StringComparison.CurrentCultureIgnoreCase))
@@ -243,6 +251,7 @@ namespace DataStorageClient
                     try
                     {
                         File.Copy(file.LocalFile, strLocalDestFile, true);
+                        bCopied = true;
                     }
                     catch (Exception e)
                     {
@@ -252,7 +261,7 @@ namespace DataStorageClient
                 }
             }
             // Come to this point only all if copy from local tmp folder to download desitination is successful.
-            return true;
+            return bCopied;
         }
         /// <summary>
         /// This gets called from the BRWCommitSave, to start an asynchronous process to upload the files from the working

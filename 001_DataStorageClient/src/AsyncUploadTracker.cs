@@ -296,6 +296,11 @@ namespace DataStorageClient
                 // AsynchrousFileUploadException.
                 string exceptionString = sExceptionDelimiter + "Exception during asycn upload for file: " + fileName;
                 mFileStream = DataStorageUtils.openFileWithRetry(mTrackerFilePath, false);                
+                if (mFileStream == null)
+                {
+                    IOException fileException = new IOException("Unable to log exception to the tracker file for model: " + Path.GetDirectoryName(mTrackerFilePath) + " file: " + fileName);
+                    throw fileException;
+                }
                 mWriter = new StreamWriter(mFileStream);
                 mWriter.BaseStream.Seek(0, SeekOrigin.End);
                 mWriter.WriteLine(exceptionString);

@@ -24,10 +24,10 @@ namespace DataStorageClient
             // in CreateChannel.
             Factory = new ChannelFactory<T>(GetBinding(endpoint));
 
-            // Only this endpoint raises MaxItemsInObjectGraph, to allow large permission graphs.
-            // NonStreamingPermissionsViaLocal shares the same binding name and may reuse this
-            // factory, or create the first one without the raised limit.
-            if (endpoint == ProxyEndpoint.NonStreamingPermissionsCentral)
+            // Both non-streaming permissions endpoints raise MaxItemsInObjectGraph, to allow large
+            // permission graphs: they share one binding name, so whichever comes first makes the
+            // factory the other reuses.
+            if (endpoint == ProxyEndpoint.NonStreamingPermissionsCentral || endpoint == ProxyEndpoint.NonStreamingPermissionsViaLocal)
             {
                 foreach (OperationDescription o in this.Factory.Endpoint.Contract.Operations)
                 {

@@ -648,10 +648,10 @@ namespace DataStorageClient
                 else if (xxx.Length == 2)
                 {
                     // The second field holds a Windows file time, which counts 100-nanosecond
-                    // ticks since 1601 UTC. It is read as UTC and re-encoded after ToLocalTime. At
-                    // UTC+2 the stored number grows by 2 × 36,000,000,000 ticks.
-                    DateTime dt = DateTime.FromFileTime(Convert.ToInt64(xxx[1]));
-                    convertedList.Add(xxx[0] + '|' + dt.ToLocalTime().ToFileTime().ToString());
+                    // ticks since 1601 UTC. It is read as UTC and its local clock time is
+                    // re-encoded as is. At UTC+2 the stored number grows by 2 × 36,000,000,000 ticks.
+                    DateTime dt = DateTime.FromFileTimeUtc(Convert.ToInt64(xxx[1]));
+                    convertedList.Add(xxx[0] + '|' + DateTime.SpecifyKind(dt.ToLocalTime(), DateTimeKind.Utc).ToFileTimeUtc().ToString());
                 }
             }
             return convertedList;

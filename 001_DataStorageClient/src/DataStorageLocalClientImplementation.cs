@@ -587,8 +587,8 @@ namespace DataStorageClient
 
             // FindNodeInfo throws when no host node is found, so a failed search is never cached.
             NodeInfo nodeInfo = FindNodeInfo(modelIdentity, hostNodeFromSessionToken);
-            // Dictionary.Add throws if another thread cached the same identity between the lookup
-            // and this add, because the read and the write use separate lock sections.
+            // Another thread may have cached the same identity between the lookup and this add,
+            // because the read and the write use separate lock sections; the newer entry wins.
             AddNodeInfo(modelIdentity, nodeInfo);
             return nodeInfo;
         }
@@ -634,7 +634,7 @@ namespace DataStorageClient
             try
             {
                 this.nodeInfoStateLock.EnterWriteLock();
-                nodeInfoCache.Add(modelIdentity, nodeInfo);
+                nodeInfoCache[modelIdentity] = nodeInfo;
                
             }
             finally

@@ -357,7 +357,7 @@ namespace DataStorageClient
 
             /// <summary>
             /// Download state lives in static properties, so only one download may run at a time
-            /// across the process; parallel calls would overwrite each other's parameters.
+            /// across the process; downloadFiles is synchronized so parallel calls wait their turn.
             /// </summary>
             private static ModelIdentity SourceModelIdentity { get; set; }
 
@@ -375,6 +375,7 @@ namespace DataStorageClient
 
             private static ArrayList FilesToDownload;
 
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             public static bool downloadFiles(ModelLocation modelLoc, ModelIdentity modelIdentity, string targetDir, string user, string ssoUser, EpisodeGuid creationDate)
             {
                 try

@@ -107,9 +107,9 @@ namespace DataStorageClient
             if (disposing)
             {
                 mStopServicePingThreadEvent.Set();
-                mStopServicePingThreadEvent.Close();
                 // Blocks until the worker thread has left its loop.
                 mServicePingThreadExitEvent.WaitOne();
+                mStopServicePingThreadEvent.Close();
                 mServicePingThreadExitEvent.Close();
             }
         }
@@ -235,9 +235,10 @@ namespace DataStorageClient
 
         private bool pingServers()
         {
+            Ping pinger = null;
             try
             {
-                Ping pinger = new Ping();
+                pinger = new Ping();
                 PingReply reply = pinger.Send(mLocalServerHostName, mPingServerTimeout);
                 if (reply.Status != IPStatus.Success)
                 {
@@ -262,6 +263,11 @@ namespace DataStorageClient
             {
                 JournalService.outputComment("ServiceKeepAlive: an exception was thrown when pinging server, " + ex.Message);
                 return false;
+            }
+            finally
+            {
+                if (pinger != null)
+                    pinger.Dispose();
             }
 
             return true;

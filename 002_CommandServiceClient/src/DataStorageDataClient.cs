@@ -69,6 +69,8 @@ namespace CommandServiceClient
             // caller as this type.
             throw e;
          }
+         if (e.InnerException is CommandServiceClient.Exceptions.ServerCommandSkippedException)
+            throw e.InnerException;
 
          // Test if we should rethrow a service connection fault
          if (DataStorageExceptionHandlerUtility.HandleServiceCommunicationException(e))

@@ -23,6 +23,8 @@ namespace CommandServiceClient
             // command is never remapped.
             throw e;
          }
+         if (e.InnerException is CommandServiceClient.Exceptions.ServerCommandSkippedException)
+            throw e.InnerException;
 
          // Test if we should rethrow a service connection fault
          if (DataStorageExceptionHandlerUtility.HandleServiceCommunicationException(e))

@@ -290,6 +290,7 @@ namespace CommandServiceClient
                                 UnlockData(centralModelPath, lockModelIdentity, strUserName, strHostServerName);
                                 // Release the inter process mutex - best effort
                                 ipcMutex.ReleaseMutex();
+                                ipcMutex.Close();
 
                                 // dereference
                                 ipcMutex = null;
@@ -378,6 +379,7 @@ namespace CommandServiceClient
                         // ApplicationException is thrown if the mutex is not owned by 
                         // this thread, ignore and keep moving.
                     }
+                    ipcMutex.Close();
                 }
             }
             return rslt;
@@ -406,7 +408,7 @@ namespace CommandServiceClient
         #region SupportStructures
         /// <summary>
         /// All state is held in static fields that the worker threads read. downloadFiles sets them
-        /// before any worker is started, and a new call overwrites them.
+        /// before any worker is started; it is synchronized, so a new call waits for the running one.
         /// </summary>
         [Serializable]
         static class ModelFileDownloader
@@ -452,6 +454,7 @@ namespace CommandServiceClient
 
             #region Code
 
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             public static bool downloadFiles(ModelPath centralModelPath, ModelIdentity modelIdentity, String targetDir, String acceleratorServer, String hostServer, String user)
             {
                 try

@@ -71,8 +71,9 @@ namespace CommandServiceClient
                   }
                   else
                   {
-                     // Otherwise throw first non-service communication exception
-                     throw ex.InnerException;
+                     // Otherwise throw first non-service communication exception; one the
+                     // invocation did not wrap is thrown as it is.
+                     throw ex.InnerException ?? ex;
                   }
 
                }

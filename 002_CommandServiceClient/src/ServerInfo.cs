@@ -162,11 +162,11 @@ namespace CommandServiceClient
             {
                 sCurrentRevitServerAccelerator = GetCurrentRevitServerAccelerator();
                 // GetEnvironmentVariable returns null when the variable is set in neither the user
-                // nor the machine environment, so this path returns empty without switching to
-                // Failover.
+                // nor the machine environment; that is no accelerator, so it switches to Failover
+                // below like an empty value.
                 if(sCurrentRevitServerAccelerator==null)
                 {
-                    return String.Empty;
+                    sCurrentRevitServerAccelerator = String.Empty;
                 }
                 
                 // Trimming comes first so a value like " none " or a padded URL still matches the
