@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SavesNeedTheCallersLockAndTheCentralVersion_001()
+        public async System.Threading.Tasks.Task SavesNeedTheCallersLockAndTheCentralVersion_001()
         {
             using (var server = new TestServer())
             {
@@ -87,18 +87,9 @@ namespace Tests
 
                 // Contention that clears while the save waits patiently: the save goes through.
                 Models.SetRecord(server, identity, "AdminLocked", "False");
-                var held = new System.Threading.ManualResetEventSlim();
-                var holder = System.Threading.Tasks.Task.Run(() =>
-                {
-                    using (Models.HoldLockRecord(server, identity))
-                    {
-                        held.Set();
-                        System.Threading.Thread.Sleep(1500);
-                    }
-                });
-                held.Wait();
+                var holder = Models.HoldLockRecordFor(server, identity, 1500);
                 Assert.Equal(identity, Data001.CommitSave(bob, new VersionNumber(2), "patient", episode, creation));
-                holder.Wait();
+                await holder;
             }
         }
 

@@ -60,6 +60,22 @@ namespace Tests
             return new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
 
+        /// <summary>Holds the model's lock record for a while on another thread; returns once it is held.</summary>
+        public static System.Threading.Tasks.Task HoldLockRecordFor(TestServer server, ModelIdentity identity, int milliseconds)
+        {
+            var held = new System.Threading.ManualResetEventSlim();
+            var holder = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (HoldLockRecord(server, identity))
+                {
+                    held.Set();
+                    System.Threading.Thread.Sleep(milliseconds);
+                }
+            });
+            held.Wait();
+            return holder;
+        }
+
         public static readonly ModelVersion NoLocalVersion = new ModelVersion(new VersionNumber(0), new ModelHistoryCheckInfo(EpisodeGuid.Invalid));
     }
 

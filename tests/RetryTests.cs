@@ -116,16 +116,7 @@ namespace Tests
                 EpisodeGuid creation;
                 Data001.LockData(token, 129u, Models.NoLocalVersion, out creation);
 
-                var held = new ManualResetEventSlim();
-                var holder = Task.Run(() =>
-                {
-                    using (Models.HoldLockRecord(server, identity))
-                    {
-                        held.Set();
-                        Thread.Sleep(1500);
-                    }
-                });
-                held.Wait();
+                var holder = Models.HoldLockRecordFor(server, identity, 1500);
                 var watch = Stopwatch.StartNew();
                 Assert.Equal(LockStatus.SuccessfulUnlock, Data001.UnlockData(token));
                 Assert.True(watch.ElapsedMilliseconds >= 1000);
