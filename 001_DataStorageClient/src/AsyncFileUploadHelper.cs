@@ -260,7 +260,7 @@ namespace DataStorageClient
                     }
                 }
             }
-            // Come to this point only all if copy from local tmp folder to download desitination is successful.
+            // Reached when every matching copy from the local tmp folder succeeded; false when no entry matched.
             return bCopied;
         }
         /// <summary>

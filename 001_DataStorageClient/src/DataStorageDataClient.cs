@@ -320,10 +320,10 @@ namespace DataStorageClient
 
         public static VersionNumber LatestStreamVersion(ServiceModelSessionToken sessionToken, string strStreamName)
         {
-            VersionNumber strVersionNum = new VersionNumber();
+            VersionNumber versionNumber = new VersionNumber();
             try
             {
-                strVersionNum = Retry.FuncWith2Params<VersionNumber, ServiceModelSessionToken, String> (DataStorageDataClientImplementation.LatestStreamVersion,
+                versionNumber = Retry.FuncWith2Params<VersionNumber, ServiceModelSessionToken, String> (DataStorageDataClientImplementation.LatestStreamVersion,
                     sessionToken, strStreamName);
             }
             catch (Exception e)
@@ -331,7 +331,7 @@ namespace DataStorageClient
                 handleException(e, sessionToken);
                 return new VersionNumber();
             }
-            return strVersionNum;
+            return versionNumber;
         }
 
         public static ulong GetSize(ServiceModelSessionToken sessionToken, string strFilePath)
@@ -344,8 +344,7 @@ namespace DataStorageClient
 
                 // Size queries use host failover like the file transfers do.
                 Retry newRetry = new Retry(new HostFailoverRetryAlgo(sessionToken.ModelIdentity), false);
-                GetSizeResponseMessage resp = new GetSizeResponseMessage();
-                resp = newRetry.FuncWith1Params<GetSizeResponseMessage, GetSizeRequestMessage> (DataStorageDataClientImplementation.GetSize, req);
+                GetSizeResponseMessage resp = newRetry.FuncWith1Params<GetSizeResponseMessage, GetSizeRequestMessage> (DataStorageDataClientImplementation.GetSize, req);
                 return resp.size;
             }
             catch (Exception e)
@@ -517,20 +516,19 @@ namespace DataStorageClient
         {
             LockStatus status = 0;
 
-            // Shadows the static Retry property with a local, so the call inside the using block
-            // runs on this fresh single-attempt Retry that PatientOperationRetry wraps, not on the
-            // shared lazily built instance.
-            Retry Retry = new Retry(new GeneralRetryAlgo(1), false);
-            PatientOperationRetryAlgo ModelLockDBContentionRetryAlgo = new ModelLockDBContentionRetryAlgo(sessionToken, "data");
+            // The call inside the using block runs on this fresh single-attempt Retry that
+            // PatientOperationRetry wraps, not on the shared lazily built instance.
+            Retry newRetry = new Retry(new GeneralRetryAlgo(1), false);
+            PatientOperationRetryAlgo contentionRetryAlgo = new ModelLockDBContentionRetryAlgo(sessionToken, "data");
 
             // The model lock DB contention algorithm is attached to the local Retry only for the
             // lifetime of this using block; the call must stay inside it to get the contention
             // retries.
-            using (PatientOperationRetry PatientOperationRetry = new PatientOperationRetry(Retry, ModelLockDBContentionRetryAlgo))
+            using (PatientOperationRetry patientOperationRetry = new PatientOperationRetry(newRetry, contentionRetryAlgo))
             {
                 try
                 {
-                    status = Retry.FuncWith1Params<LockStatus, ServiceModelSessionToken>(DataStorageDataClientImplementation.UnlockData, sessionToken);
+                    status = newRetry.FuncWith1Params<LockStatus, ServiceModelSessionToken>(DataStorageDataClientImplementation.UnlockData, sessionToken);
                 }
                 catch (Exception e)
                 {
@@ -550,14 +548,14 @@ namespace DataStorageClient
 
             LockStatus status = 0;
 
-            Retry Retry = new Retry(new GeneralRetryAlgo(1), false);
-            PatientOperationRetryAlgo ModelLockDBContentionRetryAlgo = new ModelLockDBContentionRetryAlgo(sessionToken, "data");
+            Retry newRetry = new Retry(new GeneralRetryAlgo(1), false);
+            PatientOperationRetryAlgo contentionRetryAlgo = new ModelLockDBContentionRetryAlgo(sessionToken, "data");
 
-            using (PatientOperationRetry PatientOperationRetry = new PatientOperationRetry(Retry, ModelLockDBContentionRetryAlgo))
+            using (PatientOperationRetry patientOperationRetry = new PatientOperationRetry(newRetry, contentionRetryAlgo))
             {
                 try
                 {
-                    status = Retry.FuncWith2Params<LockStatus, ServiceModelSessionToken, string>(DataStorageDataClientImplementation.UnlockData, sessionToken,
+                    status = newRetry.FuncWith2Params<LockStatus, ServiceModelSessionToken, string>(DataStorageDataClientImplementation.UnlockData, sessionToken,
                         localServer);
                 }
                 catch (Exception e)
@@ -571,14 +569,14 @@ namespace DataStorageClient
 
         public static bool IsDataLocked(ServiceModelSessionToken sessionToken)
         {
-            Retry Retry = new Retry(new GeneralRetryAlgo(1), false);
-            PatientOperationRetryAlgo ModelLockDBContentionRetryAlgo = new ModelLockDBContentionRetryAlgo(sessionToken, "data");
+            Retry newRetry = new Retry(new GeneralRetryAlgo(1), false);
+            PatientOperationRetryAlgo contentionRetryAlgo = new ModelLockDBContentionRetryAlgo(sessionToken, "data");
 
-            using (PatientOperationRetry PatientOperationRetry = new PatientOperationRetry(Retry, ModelLockDBContentionRetryAlgo))
+            using (PatientOperationRetry patientOperationRetry = new PatientOperationRetry(newRetry, contentionRetryAlgo))
             {
                 try
                 {
-                    return Retry.FuncWith1Params<bool, ServiceModelSessionToken> (DataStorageDataClientImplementation.IsDataLocked, sessionToken);
+                    return newRetry.FuncWith1Params<bool, ServiceModelSessionToken> (DataStorageDataClientImplementation.IsDataLocked, sessionToken);
                 }
                 catch (Exception e)
                 {
@@ -604,8 +602,7 @@ namespace DataStorageClient
                 IsModelLockedByAdminRequestMessage request = new IsModelLockedByAdminRequestMessage();
                 request.SessionToken = sessionToken;
 
-                IsModelLockedByAdminResponseMessage response = new IsModelLockedByAdminResponseMessage();
-                response = Retry.FuncWith1Params<IsModelLockedByAdminResponseMessage, IsModelLockedByAdminRequestMessage> (DataStorageDataClientImplementation.IsModelLockedByAdmin, request);
+                IsModelLockedByAdminResponseMessage response = Retry.FuncWith1Params<IsModelLockedByAdminResponseMessage, IsModelLockedByAdminRequestMessage> (DataStorageDataClientImplementation.IsModelLockedByAdmin, request);
 
                 isLockedForReadOnly = response.bLockedForReadOnly;
 
@@ -702,10 +699,9 @@ namespace DataStorageClient
         {
             try
             {
-                // Shadows the static Retry property with a host failover Retry for this model, so
-                // BeginSave can move to another host.
-                Retry Retry = new Retry(new HostFailoverRetryAlgo(sessionToken.ModelIdentity), false);
-                return Retry.FuncWith3Params<bool, ServiceModelSessionToken, VersionNumber, Boolean> (DataStorageDataClientImplementation.BeginSave,
+                // A host failover Retry for this model, so BeginSave can move to another host.
+                Retry newRetry = new Retry(new HostFailoverRetryAlgo(sessionToken.ModelIdentity), false);
+                return newRetry.FuncWith3Params<bool, ServiceModelSessionToken, VersionNumber, Boolean> (DataStorageDataClientImplementation.BeginSave,
                     sessionToken, version, bFirstPassForCreateNewCentral);
             }
             catch (Exception e)
@@ -724,9 +720,9 @@ namespace DataStorageClient
             // The contention algorithm wraps a model lock busy algorithm, so both contention and
             // busy conditions can be retried for the "data" lock before the exception reaches the
             // catch below.
-            PatientOperationRetryAlgo ModelLockDBContentionRetryAlgo = new ModelLockDBContentionRetryAlgo(new ModelLockBusyRetryAlgo(sessionToken, "data"));
+            PatientOperationRetryAlgo contentionRetryAlgo = new ModelLockDBContentionRetryAlgo(new ModelLockBusyRetryAlgo(sessionToken, "data"));
 
-            using (PatientOperationRetry PatientOperationRetry = new PatientOperationRetry(newRetry, ModelLockDBContentionRetryAlgo))
+            using (PatientOperationRetry patientOperationRetry = new PatientOperationRetry(newRetry, contentionRetryAlgo))
             {
                 try
                 {

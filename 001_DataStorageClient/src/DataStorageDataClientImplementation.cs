@@ -276,26 +276,24 @@ namespace DataStorageClient
 
         public static LatestModelVersionResponseMessage LatestModelVersion(LatestModelVersionRequestMessage latestModelVersionRequest)
         {
-            var latestModelVersionResponse = new LatestModelVersionResponseMessage();
             string targetNode = ServerInfo.RevitServerHostNode(latestModelVersionRequest.SessionToken);
 
             var proxy = GetBufferedProxy(targetNode);
             IModelService clientProxy = proxy.Proxy;
-            latestModelVersionResponse = clientProxy.LatestModelVersion(latestModelVersionRequest);
+            var latestModelVersionResponse = clientProxy.LatestModelVersion(latestModelVersionRequest);
 
             return latestModelVersionResponse;
         }
 
         public static VersionNumber LatestStreamVersion(ServiceModelSessionToken sessionToken, string strStreamName)
         {
-            var versionNumber = new VersionNumber();
             // The host is recomputed from the token on each call, so a moved central file is
             // followed.
             string targetNode = ServerInfo.RevitServerHostNode(sessionToken);
 
             var proxy = GetBufferedProxy(targetNode);
             IModelService clientProxy = proxy.Proxy;
-            versionNumber = clientProxy.LatestStreamVersion(sessionToken, strStreamName);
+            var versionNumber = clientProxy.LatestStreamVersion(sessionToken, strStreamName);
 
             return versionNumber;
         }
@@ -357,7 +355,7 @@ namespace DataStorageClient
 
         public static LockStatus LockData(ServiceModelSessionToken sessionToken, uint lockOptions, ModelVersion localModelVersion, out EpisodeGuid creationDate)
         {
-            Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks.LockStatus lockStatus;
+            LockStatus lockStatus;
             // Refresh the ServerHost in case the central file has moved.
 
             string serverHost = ServerInfo.RevitServerHostNode(sessionToken);
@@ -374,7 +372,7 @@ namespace DataStorageClient
         public static LockStatus LockData(ServiceModelSessionToken sessionToken, uint lockOptions,
             string localServer, ModelVersion localModelVersion, out EpisodeGuid creationDate)
         {
-            Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks.LockStatus lockStatus;
+            LockStatus lockStatus;
             // Refresh the ServerHost in case the central file has moved.
 
             string serverHost = ServerInfo.RevitServerHostNode(sessionToken);
@@ -388,7 +386,7 @@ namespace DataStorageClient
 
         public static LockStatus UnlockData(ServiceModelSessionToken sessionToken)
         {
-            Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks.LockStatus lockStatus;
+            LockStatus lockStatus;
             // Refresh the ServerHost in case the central file has moved.
             string serverHost = ServerInfo.RevitServerHostNode(sessionToken);
 
@@ -401,7 +399,7 @@ namespace DataStorageClient
 
         public static LockStatus UnlockData(ServiceModelSessionToken sessionToken, String localServer)
         {
-            Autodesk.Revit.RS.Common.ClientServer.DataContract.Locks.LockStatus lockStatus;
+            LockStatus lockStatus;
             // Refresh the ServerHost in case the central file has moved.
             string serverHost = ServerInfo.RevitServerHostNode(sessionToken);
 
@@ -638,20 +636,20 @@ namespace DataStorageClient
             for (int i = 0; i < listOfModelsOrFolders.Count; ++i)
             {
                 var s = (string) listOfModelsOrFolders[i];
-                string[] xxx = s.Split('|');
+                string[] fields = s.Split('|');
                 // An entry with no '|' is a bare name and is copied unchanged. Entries with more
                 // than one '|' match neither branch and are dropped from the result.
-                if (xxx.Length == 1)
+                if (fields.Length == 1)
                 {
-                    convertedList.Add(xxx[0]);
+                    convertedList.Add(fields[0]);
                 }
-                else if (xxx.Length == 2)
+                else if (fields.Length == 2)
                 {
                     // The second field holds a Windows file time, which counts 100-nanosecond
                     // ticks since 1601 UTC. It is read as UTC and its local clock time is
                     // re-encoded as is. At UTC+2 the stored number grows by 2 × 36,000,000,000 ticks.
-                    DateTime dt = DateTime.FromFileTimeUtc(Convert.ToInt64(xxx[1]));
-                    convertedList.Add(xxx[0] + '|' + DateTime.SpecifyKind(dt.ToLocalTime(), DateTimeKind.Utc).ToFileTimeUtc().ToString());
+                    DateTime dt = DateTime.FromFileTimeUtc(Convert.ToInt64(fields[1]));
+                    convertedList.Add(fields[0] + '|' + DateTime.SpecifyKind(dt.ToLocalTime(), DateTimeKind.Utc).ToFileTimeUtc().ToString());
                 }
             }
             return convertedList;
@@ -699,7 +697,7 @@ namespace DataStorageClient
             // call re-reads it, so a change applies to proxies created afterwards.
             if (!DataStorageServices.RevitDBService.accessServerSecured())
             {
-                return ProxyProvider.Instance.GetStreamedProxy<IModelService>(targetNode, useCache); ;
+                return ProxyProvider.Instance.GetStreamedProxy<IModelService>(targetNode, useCache);
             }
             else
             {
@@ -716,8 +714,7 @@ namespace DataStorageClient
         {
             if (!DataStorageServices.RevitDBService.accessServerSecured())
             {
-                // The trailing second semicolon is an empty statement and has no effect.
-                return ProxyProvider.Instance.GetRoutedProxy<ILocalService, IModelService>(viaNode, targetNode, useCache); ;
+                return ProxyProvider.Instance.GetRoutedProxy<ILocalService, IModelService>(viaNode, targetNode, useCache);
             }
             else
             {
@@ -740,7 +737,7 @@ namespace DataStorageClient
         {
             if (!DataStorageServices.RevitDBService.accessServerSecured())
             {
-                return ProxyProvider.Instance.GetBufferedProxy<IModelService>(targetNode, useCache); ;
+                return ProxyProvider.Instance.GetBufferedProxy<IModelService>(targetNode, useCache);
             }
             else
             {

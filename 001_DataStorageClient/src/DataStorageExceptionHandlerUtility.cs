@@ -116,16 +116,16 @@ namespace DataStorageClient
             // The specific faults are tested before the generic AdminLockDBFault, so a more
             // specific fault type keeps its own ExceptionType and is not reported as Unknown.
             if (e is FaultException<AdminLockDBMissingFault>)
-                throw new ServerAdminLockDBException(((FaultException<AdminLockDBMissingFault>)e).Message,
+                throw new ServerAdminLockDBException(e.Message,
                                                    ServerAdminLockDBException.ExceptionType.Missing);
             if (e is FaultException<AdminLockDBCorruptedFault>)
-                throw new ServerAdminLockDBException(((FaultException<AdminLockDBCorruptedFault>)e).Message,
+                throw new ServerAdminLockDBException(e.Message,
                                                    ServerAdminLockDBException.ExceptionType.Corrupted);
             if (e is FaultException<AdminLockDBContentionFault>)
-                throw new ServerAdminLockDBException(((FaultException<AdminLockDBContentionFault>)e).Message,
+                throw new ServerAdminLockDBException(e.Message,
                                                    ServerAdminLockDBException.ExceptionType.Contention);
             if (e is FaultException<AdminLockDBFault>)
-                throw new ServerAdminLockDBException(((FaultException<AdminLockDBFault>)e).Message,
+                throw new ServerAdminLockDBException(e.Message,
                                                    ServerAdminLockDBException.ExceptionType.Unknown);
             return false;
         }
@@ -133,7 +133,7 @@ namespace DataStorageClient
         public static bool HandleAdminLockBusyException(Exception e)
         {
             if (e is FaultException<AdminLockBusyOnModelFault>)
-                throw new ServerAdminLockBusyException(((FaultException<AdminLockBusyOnModelFault>)e).Message,
+                throw new ServerAdminLockBusyException(e.Message,
                                                    ServerAdminLockBusyException.ExceptionType.BusyOnModel);
             return false;
         }
@@ -156,15 +156,15 @@ namespace DataStorageClient
                 return false;
             if (e is FaultException<DataLockMissingFault> ||
                 e is FaultException<PermissionLockMissingFault>)
-                throw new ServerModelLockDBException(((FaultException)e).Message,
+                throw new ServerModelLockDBException(e.Message,
                                                    ServerModelLockDBException.ExceptionType.Missing);
             if (e is FaultException<DataLockCorruptedFault> ||
                 e is FaultException<PermissionLockCorruptedFault>)
-                throw new ServerModelLockDBException(((FaultException)e).Message,
+                throw new ServerModelLockDBException(e.Message,
                                                    ServerModelLockDBException.ExceptionType.Corrupted);
             if (e is FaultException<DataLockFault> ||
                 e is FaultException<PermissionLockFault>)
-                throw new ServerModelLockDBException(((FaultException)e).Message,
+                throw new ServerModelLockDBException(e.Message,
                                                    ServerModelLockDBException.ExceptionType.Unknown);
             return false;
         }
@@ -252,27 +252,27 @@ namespace DataStorageClient
 
             if (e is FaultException<PermissionsIsRenewedFault>)
             {
-                throw new ServerPermissionsIsRenewedException(((FaultException)e).Message, e);
+                throw new ServerPermissionsIsRenewedException(e.Message, e);
             }
             else if (e is FaultException<PermissionsIsObsoletedFault>)
             {
-                throw new ServerPermissionsIsObsoletedException(((FaultException)e).Message, e);
+                throw new ServerPermissionsIsObsoletedException(e.Message, e);
             }
             else if (e is FaultException<PermissionsIsUpgradedFault>)
             {
-                throw new ServerPermissionsIsUpgradedException(((FaultException)e).Message, e);
+                throw new ServerPermissionsIsUpgradedException(e.Message, e);
             }
             else if (e is FaultException<PermissionsIsReconstructedFault>)
             {
-                throw new ServerPermissionsIsReconstructedException(((FaultException)e).Message, e);
+                throw new ServerPermissionsIsReconstructedException(e.Message, e);
             }
             else if (e is FaultException<PermissionsIsInFutureFormatFault>)
             {
-                throw new ServerPermissionsIsInFutureFormatException(((FaultException)e).Message, e);
+                throw new ServerPermissionsIsInFutureFormatException(e.Message, e);
             }
             else if (e is FaultException<PermissionsIsInOlderFormatFault>)
             {
-                throw new ServerPermissionsIsInOlderFormatException(((FaultException)e).Message, e);
+                throw new ServerPermissionsIsInOlderFormatException(e.Message, e);
             }
 
             return false;

@@ -319,9 +319,9 @@ namespace DataStorageClient
         private static ServiceModelSessionToken createServiceModelSessionToken(ModelIdentity modelIdentity, ModelLocation modelLoc, string userName, string ssoUserName, string machineName)
         {
             // Each token gets a new session id.
-            ServiceModelSessionToken ServiceSessionToken = new ServiceModelSessionToken(modelIdentity, userName, ssoUserName, machineName, Guid.NewGuid().ToString());
-            ServiceSessionToken.ModelLocation = modelLoc;
-            return ServiceSessionToken;
+            ServiceModelSessionToken sessionToken = new ServiceModelSessionToken(modelIdentity, userName, ssoUserName, machineName, Guid.NewGuid().ToString());
+            sessionToken.ModelLocation = modelLoc;
+            return sessionToken;
         }
 
         [Serializable]

@@ -95,7 +95,7 @@ namespace DataStorageClient
                         {
                             saveException = e.InnerException;
                             // And also try removing the Old NodeInfo
-                            string[] splitStrings = e.InnerException.Message.ToString().Split(new char[] { '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] splitStrings = e.InnerException.Message.Split(new char[] { '(', ')' }, StringSplitOptions.RemoveEmptyEntries);
                             if (splitStrings.Length == 2)
                             {
                                 string[] identityGuidStr = splitStrings[1].Split("GUID".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);

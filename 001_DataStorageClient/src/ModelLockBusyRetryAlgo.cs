@@ -16,7 +16,7 @@ namespace DataStorageClient
         }
 
         public ModelLockBusyRetryAlgo(ServiceModelSessionToken sessionToken, string accessDescription, IRetryAlgorithm baseRetryAlgo)
-            : base(sessionToken, accessDescription, baseRetryAlgo, (CentralLockedCallBackWrapper)null)
+            : base(sessionToken, accessDescription, baseRetryAlgo, null)
         {
         }
 

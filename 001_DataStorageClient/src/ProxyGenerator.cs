@@ -1,6 +1,5 @@
 using System;
 using System.ServiceModel;
-using DataStorageDataContract;                      // for ServiceSessionToken
 using DataStorage.Local.ServiceContracts;
 using DataStorageUtility;
 
@@ -17,20 +16,17 @@ namespace DataStorageClient
 		/// </summary>
 		public static T Proxy(ProxyEndpoint endpoint)
 		{
-			// The session token built here is never used; only the current local server name
-			// decides the connection.
-			var dummySessionToken = new ServiceSessionToken("Unknown", Environment.MachineName, Guid.NewGuid().ToString());
 			return Proxy(endpoint, ServerInfo.currentLocalServer());
 		}
 
 		/// <summary>
 		/// used by DataDownload thread
 		/// </summary>
-		public static T Proxy(ProxyEndpoint endoint, string localServer)
+		public static T Proxy(ProxyEndpoint endpoint, string localServer)
 		{
 			// actual centralServer is not needed and would break for streaming data via
 			// local
-			return Proxy(endoint, localServer, null);
+			return Proxy(endpoint, localServer, null);
 		}
 
         /// <summary>
