@@ -45,12 +45,12 @@ namespace CommandServiceClient
          // with two spaces, its inner exception with four, and so on. A null exception logs
          // nothing.
          string strIndentation = String.Empty;
-         Exception curentException = e;
-         while (curentException != null)
+         Exception currentException = e;
+         while (currentException != null)
          {
             strIndentation += "  ";
-            DataStorageClientUtils.LogMessage(strIndentation + curentException.GetType().ToString() + ": " + curentException.Message);
-            curentException = curentException.InnerException;
+            DataStorageClientUtils.LogMessage(strIndentation + currentException.GetType().ToString() + ": " + currentException.Message);
+            currentException = currentException.InnerException;
          }
       }
 
@@ -97,7 +97,7 @@ namespace CommandServiceClient
          {
             // This uses a new host-failover policy with no model identity instead of the shared
             // general retry. Failover here does not depend on a particular model.
-            Retry retryObj = new Retry(new HostFailoverRetryAlgo((ModelIdentity)null));
+            Retry retryObj = new Retry(new HostFailoverRetryAlgo(null));
 
             Retry.delBoolSTTTTiiiii<ServiceSessionToken, string> del = new Retry.delBoolSTTTTiiiii<ServiceSessionToken, string>(DataStorageDataClientImplementation.DownloadFile);
 
@@ -488,8 +488,7 @@ namespace CommandServiceClient
 
             Retry.delIsModelLockedByAdminResponseMessageSTii<IsModelLockedByAdminMessage, string> del = DataStorageDataClientImplementation.IsModelLockedByAdmin;
 
-            IsModelLockedByAdminResponseMessage retMsg = new IsModelLockedByAdminResponseMessage();
-            retMsg = Retry.RetIsModelLockedByAdminResponseMessageTwoDiffParamII(del, msg, hostNode);
+            IsModelLockedByAdminResponseMessage retMsg = Retry.RetIsModelLockedByAdminResponseMessageTwoDiffParamII(del, msg, hostNode);
             // Read only after a successful call, so a failure leaves it false.
             isLockedForReadOnly = retMsg.bLockedForReadOnly;
             return retMsg.bModelLockedByAdmin;
@@ -529,7 +528,7 @@ namespace CommandServiceClient
          bool isAlive = false;
          try
          {
-            Retry retryObj = new Retry(new HostFailoverRetryAlgo((ModelIdentity)null));
+            Retry retryObj = new Retry(new HostFailoverRetryAlgo(null));
 
             Retry.delBoolSTTiii<ServiceSessionToken, string> del = DataStorageDataClientImplementation.IsServiceAlive;
 

@@ -525,7 +525,7 @@ namespace CommandServiceClient
 
                 // Track tries to not infinit loop.
                 int curTry = 1;
-                FilesToDownload = new ArrayList();   // Init.
+                FilesToDownload = new ArrayList();
 
                 // String errMsg for possible expections.
                 String errorMessage = "Failed to get data file list for model \"" + SourceModelPath + "\"";
@@ -629,7 +629,7 @@ namespace CommandServiceClient
                     download.Worker.Start();
                 }
 
-                DownloadResult treadResult;
+                DownloadResult threadResult;
                 bool error = false;
                 int threadsSucceeded = 0;
                 // Polls until every thread reports Success or any thread reports Failure. A single
@@ -639,8 +639,8 @@ namespace CommandServiceClient
                     threadsSucceeded = 0;
                     foreach (DownloadThread download in DownloadThreads)
                     {
-                        treadResult = download.Result;
-                        switch (treadResult)
+                        threadResult = download.Result;
+                        switch (threadResult)
                         {
                             case DownloadResult.Success:
                                 threadsSucceeded++;
